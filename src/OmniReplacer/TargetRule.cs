@@ -8,7 +8,6 @@
  * answer per-object questions from those caches.
  */
 using BepInEx;
-using BepInEx.Configuration;
 using System;
 using System.CodeDom;
 using System.Collections.Concurrent;

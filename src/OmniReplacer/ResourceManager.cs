@@ -7,7 +7,7 @@ using BepInEx;
 using UnityEngine;
 using UnityEngine.Networking;
 
-namespace UniversalReplacer
+namespace OmniReplacer
 {
     public static class ResourceManager
     {
