@@ -32,7 +32,7 @@ namespace OmniReplacer
         static void WarnOnce(string kind, string name)
         {
             if (_reportedMissing.Add(kind + ":" + name))
-                Plugin.Log.LogWarning(kind + " asset '" + name + "' not found (looked in '" + (kind == "tex" ? _texturesDir : kind == "mesh" ? _meshesDir : _audioDir) + "') — rules using it are skipped.");
+                Plugin.Log.LogWarning(kind + " asset '" + name + "' not found (looked in '" + (kind == "tex" ? _texturesDir : kind == "mesh" || kind == "prefab" ? _meshesDir : _audioDir) + "') — rules using it are skipped.");
         }
 
         // ── folders (created on Init; files dropped in here are picked up automatically) ──
@@ -295,6 +295,32 @@ namespace OmniReplacer
                 return null;
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Failed to load mesh '" + name + "': " + ex.Message); return null; }
+        }
+
+        // ── prefabs (GameObject assets of the same .bundle files in Meshes/) ──
+
+        /// <summary>The GameObject asset named <paramref name="asset"/> in the bundle file
+        /// <paramref name="bundle"/> in Meshes/. The bundle is loaded once and stays loaded while
+        /// cached (the same cache GetMesh keeps its bundles in); a missing bundle or asset is warned
+        /// once and gives null.</summary>
+        public static GameObject LoadPrefabFromBundle(string bundle, string asset)
+        {
+            if (string.IsNullOrEmpty(bundle) || string.IsNullOrEmpty(asset)) return null;
+            string key = bundle + "/" + asset;
+            if (_reportedMissing.Contains("prefab:" + key)) return null;
+            try
+            {
+                if (!_meshBundles.TryGetValue(bundle, out var ab) || ab == null)
+                {
+                    string path = Path.Combine(_meshesDir, bundle);
+                    ab = File.Exists(path) ? AssetBundle.LoadFromFile(path) : null;
+                    if (ab != null) _meshBundles[bundle] = ab;
+                }
+                GameObject prefab = ab != null ? ab.LoadAsset<GameObject>(asset) : null;
+                if (prefab == null) WarnOnce("prefab", key);
+                return prefab;
+            }
+            catch (Exception ex) { Plugin.Log.LogWarning("Failed to load prefab '" + key + "': " + ex.Message); return null; }
         }
 
         // Wavefront OBJ parser. Handles v / vt / vn / f (tri + quad, fan-
