@@ -327,7 +327,10 @@ namespace OmniReplacer
                 if (InstantProcessor.MatchAnyPartSet(rootT, rule.PathNotContainsPartSets)) continue;
                 var ps = rule.PathMatchSets;
                 if (ps != null && !InstantProcessor.MatchAnyPartSet(rootT, ps)) continue;
-                MatchAndApply(rootT, rule, fastImmediate);
+                // The root itself matched the path parts, so it is the target; only a deep search
+                // looks further down.
+                if (rule.IsDeepSearch) MatchAndApply(rootT, rule, fastImmediate);
+                else ApplyMatch(rootT.gameObject, rule, fastImmediate);
             }
 
             for (int i = 0; i < _config.RulesGlobal.Count; i++)
