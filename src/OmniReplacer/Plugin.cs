@@ -280,8 +280,8 @@ namespace OmniReplacer
 
         /// <summary>
         /// Global or path-contains rules make every root eligible. Otherwise the root name must
-        /// equal a by-root key, or contain a non-empty contains-key ignoring case; for example
-        /// "EnemyBoss" matches "boss".
+        /// equal a by-root key, or contain an entry of a RootContains bucket ignoring case; for
+        /// example "EnemyBoss" matches "boss".
         /// </summary>
         public bool ShouldScanRoot(string rootName)
         {
@@ -293,7 +293,9 @@ namespace OmniReplacer
                 foreach (var kv in _config.RulesByRootContains)
                 {
                     if (string.IsNullOrEmpty(kv.Key)) continue;
-                    if (rootName.IndexOf(kv.Key, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    // The key also holds "\x01" and the RootNotContains text, so the bucket's part
+                    // sets are what the name is checked against.
+                    if (kv.Value.Count > 0 && NameMatchesAny(rootName, kv.Value[0].RootContainsPartSets)) return true;
                 }
             }
             return false;
