@@ -167,6 +167,9 @@ namespace OmniReplacer
             }
 
             _processor?.ScanFullSceneChunk();
+            // Matches the scan deferred past its 3 ms budget are drained after the scan has ended
+            // too.
+            _processor?.DrainDeferred();
 
             // When the config failed to load, the keys fall back to F6, F8 and F7.
             if (UnityEngine.Input.GetKeyDown(_config != null ? _config.ReloadConfigKey : KeyCode.F6))
