@@ -377,17 +377,19 @@ namespace OmniReplacer
         static int MapCorner(string spec, List<Vector3> verts, List<Vector2> uvs, List<Vector3> norms,
             Dictionary<string, int> remap, List<Vector3> outV, List<Vector2> outUV, List<Vector3> outN)
         {
-            if (remap.TryGetValue(spec, out int existing)) return existing;
             string[] ids = spec.Split('/');
             int vi = ObjIdx(ids.Length > 0 ? ids[0] : null, verts.Count);
             int ti = ids.Length > 1 ? ObjIdx(ids[1], uvs.Count) : -1;
             int ni = ids.Length > 2 ? ObjIdx(ids[2], norms.Count) : -1;
             if (vi < 0) return -1;
+            // keyed by the resolved indices: a negative (relative) spec names another vertex once more are read
+            string key = vi + "/" + ti + "/" + ni;
+            if (remap.TryGetValue(key, out int existing)) return existing;
             outV.Add(verts[vi]);
             outUV.Add(ti >= 0 ? uvs[ti] : Vector2.zero);
             outN.Add(ni >= 0 ? norms[ni] : Vector3.zero);
             existing = outV.Count - 1;
-            remap[spec] = existing;
+            remap[key] = existing;
             return existing;
         }
 
