@@ -73,7 +73,6 @@ namespace BepInEx.Logging
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
-        public void LogFatal(object data) => Log("Fatal", data);
         public void LogError(object data) => Log("Error", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogMessage(object data) => Log("Message", data);

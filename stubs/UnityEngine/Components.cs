@@ -18,7 +18,6 @@ namespace UnityEngine
         private readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
         private bool _materialInstanced;
 
-        public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])(value ?? new Material[0]).Clone(); }
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set { if (_materials.Length == 0) _materials = new Material[1]; _materials[0] = value; } }
 
@@ -33,8 +32,7 @@ namespace UnityEngine
             set { sharedMaterial = value; _materialInstanced = true; }
         }
 
-        /// <summary>Slot -1 is the block of the whole renderer.</summary>
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
+        /// <summary>Slot -1 holds the block of the whole renderer.</summary>
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
             properties.Clear();
@@ -65,7 +63,6 @@ namespace UnityEngine
     public class SpriteRenderer : Renderer
     {
         public Color color { get; set; } = Color.white;
-        public Sprite sprite { get; set; }
     }
 
     public class LineRenderer : Renderer
@@ -107,7 +104,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
     }
 
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
@@ -126,9 +122,7 @@ namespace UnityEngine
         {
             public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
-            public Gradient gradient { get; set; }
-            public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; this.color = color; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { mode = ParticleSystemGradientMode.Gradient; color = Color.white; this.gradient = gradient; }
+            public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; this.color = color; }
         }
 
         public struct MainModule
