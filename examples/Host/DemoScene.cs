@@ -1,7 +1,8 @@
 /*
  * The game's part: a small demo scene whose objects are the targets that the examples in the
- * generated ColorizedInk.json name, one of each kind the plugin handles, and SubtitledAudioSource, a
- * small game component with a list of subtitle lines.
+ * generated ColorizedInk.json name, one of each kind the plugin handles, and two small game
+ * components: SubtitledAudioSource, with a list of subtitle lines, and ScoreCounter, which writes the
+ * HUD's score when Space is down. Build runs again for each "spawn", as a game spawns objects.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -25,15 +26,25 @@ namespace Host
         public Subtitles subtitles = new Subtitles();
     }
 
+    public class ScoreCounter : MonoBehaviour
+    {
+        private int _score;
+
+        private void Update()
+        {
+            if (Input.GetKeyDown(KeyCode.Space)) GetComponent<Text>().text = "Score: " + ++_score;
+        }
+    }
+
     public static class DemoScene
     {
         public static void Build()
         {
             var ui = new GameObject("PlayerUI", typeof(Image));
-            Child(ui, "HUD", typeof(Text)).GetComponent<Text>().text = "Score: 0";
+            Child(ui, "HUD", typeof(Text), typeof(ScoreCounter)).GetComponent<Text>().text = "Score: 0";
 
             var cubes = Child(Child(new GameObject("Level1"), "Props"), "Cubes");
-            for (int i = 1; i <= 3; i++) MeshObject(Child(cubes, "Cube " + i), "Cube");
+            for (int i = 1; i <= 60; i++) MeshObject(Child(cubes, "Cube " + i), "Cube");
             Child(new GameObject("Boss"), "Body", typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterials = new[] { StandardMaterial("BossMat") };
 
             new GameObject("Enemy_01", typeof(SpriteRenderer));

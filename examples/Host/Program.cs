@@ -5,6 +5,7 @@
  *   frames N            run N frames (60 a second)
  *   key NAME            hold a key (a KeyCode name) down for one frame
  *   scene NAME INDEX    load a new scene holding the demo objects
+ *   spawn               build the demo objects once more in the active scene
  *   dump                print each object's path and the state rules change
  *   quit
  */
@@ -47,13 +48,16 @@ namespace Host
                     case "scene" when p.Length == 3 && int.TryParse(p[2], out int index):
                         SceneManager.LoadScene(p[1], index, DemoScene.Build);
                         break;
+                    case "spawn":
+                        DemoScene.Build();
+                        break;
                     case "dump":
                         Dump.Write(Console.Out);
                         break;
                     case "quit":
                         return 0;
                     default:
-                        Console.Error.WriteLine("commands: frames N | key NAME | scene NAME INDEX | dump | quit");
+                        Console.Error.WriteLine("commands: frames N | key NAME | scene NAME INDEX | spawn | dump | quit");
                         break;
                 }
             }
