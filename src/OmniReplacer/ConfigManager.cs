@@ -100,16 +100,16 @@ public class ConfigManager {
     private int _reloadVersion;
     /// <summary>
     /// ReloadConfig runs before SetupWatcher because it creates the config directory, and the
-    /// watcher is skipped when that directory does not exist. The first load passes false, so
-    /// OnConfigReloaded is not raised for it, and the indexes stay empty until the queued build
-    /// step has run.
+    /// watcher is skipped when that directory does not exist. The first load raises
+    /// OnConfigReloaded too, so its scene and profiler settings take effect at the first build;
+    /// the indexes stay empty until the queued build step has run.
     /// </summary>
     public ConfigManager(string path) {
         _path = path;
         // GetDirectoryName returns null for a root path, hence the empty-string fallback.
         ConfigDir = Path.GetDirectoryName(path) ?? "";
         JsonRulesDir = Path.Combine(ConfigDir, "JSONs");
-        ReloadConfig(false);
+        ReloadConfig(true);
         SetupWatcher();
     }
     /// <summary>
@@ -522,8 +522,8 @@ public class ConfigManager {
                 newRulesGlobal.Add(rule);
             }
         }
-        // Passing the flag on keeps the constructor's first load silent, while reloads from Tick
-        // notify listeners.
+        // Passing the flag on lets the constructor's first load and reloads from Tick notify
+        // listeners.
         BuildRuleDictionaries(newRules, trigger);
         // Toggle keys are replaced, but DisabledGroups is not touched, so disabled states persist
         // even for groups that no longer have rules.

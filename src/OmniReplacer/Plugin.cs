@@ -74,9 +74,18 @@ namespace OmniReplacer
                 // and ShouldScanRoot can rely on _config.
                 CoreScannerPlugin.Instance?.Subscribe(OnObjectScanned, ShouldScanRoot, typeof(Transform));
                 Log.LogInfo("Omni Replacer loaded!");
-                StartCoroutine(ResourceManager.PreloadAudioClips());
+                StartCoroutine(PreloadAudioClips());
             }
             catch (Exception ex) { Log.LogError($"Awake error: {ex}"); }
+        }
+        /// <summary>
+        /// Rules baked while the clips were still loading get them once the preload is done.
+        /// </summary>
+        private IEnumerator PreloadAudioClips()
+        {
+            yield return ResourceManager.PreloadAudioClips();
+            _config.RebakeRules();
+            ReapplyAll();
         }
         /// <summary>
         /// The active-scene check covers a scene that loaded before sceneLoaded was hooked, because

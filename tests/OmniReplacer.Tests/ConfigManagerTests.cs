@@ -21,6 +21,19 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
+        public void FirstLoad_PutsSceneSettingsAndPreloadedClipsInForceWithoutAReload()
+        {
+            using var game = new TestGame(Rules("""{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": "first.wav" }"""));
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "SceneSettings.json"), """{ "Scene": "TestScene", "fog": true }""");
+            File.WriteAllBytes(Asset("Audio", "first.wav"), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
+            RenderSettings.fog = false;
+            game.Start().Settle();
+
+            Assert.True(RenderSettings.fog);
+            Assert.Equal("first.wav", Find("Pickup").GetComponent<AudioSource>().clip?.name);
+        }
+
+        [Fact]
         public void Parse_ExpandsRootPathArraysAndReadsChanceEnabledAndSettings()
         {
             using var game = new TestGame().Start();

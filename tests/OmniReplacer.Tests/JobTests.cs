@@ -123,9 +123,7 @@ namespace OmniReplacer.Tests
             Assert.Equal(2, Find("PlayerUI").GetComponent<Image>().sprite.texture.height);
             Assert.Equal(6, Find("Weapon").GetComponent<MeshFilter>().sharedMesh.triangles.Length);
             Assert.Equal("job5.bundle", Find("Level1/Props/Cubes/Cube 1").GetComponent<MeshFilter>().sharedMesh.name);
-            // The clips are preloaded by a coroutine; F7 bakes the rules again with what it loaded.
-            Input.PressKey(KeyCode.F7);
-            Assert.True(RunUntil(() => Find("Pickup").GetComponent<AudioSource>().clip?.name == "job5.wav"));
+            Assert.Equal("job5.wav", Find("Pickup").GetComponent<AudioSource>().clip?.name);
         }
 
         [Fact]
