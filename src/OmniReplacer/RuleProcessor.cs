@@ -1230,12 +1230,13 @@ namespace OmniReplacer
         }
 
         /// <summary>
-        /// Produces a value of targetType from the rule. Sprites and meshes are loaded from the
-        /// baked string through ResourceManager, enum names are parsed ignoring case, and strings,
-        /// objects, colours and textures take the parsed value as it is. JSON objects and arrays
-        /// are deserialised to the type. An array aimed at a single value picks one entry at
-        /// random, so [1, 2, 3] for a float member yields 1, 2 or 3. Other values go through
-        /// Convert.ChangeType, and if that fails the parsed value is returned unchanged.
+        /// Produces a value of targetType from the rule. An array aimed at a single value picks
+        /// one entry at random, so [1, 2, 3] for a float member yields 1, 2 or 3 and
+        /// ["a.wav", "b.wav"] for a clip loads one of the two. Sprites and meshes are loaded from
+        /// the baked string through ResourceManager, enum names are parsed ignoring case, and
+        /// strings, objects, colours and textures take the parsed value as it is. JSON objects and
+        /// arrays are deserialised to the type. Other values go through Convert.ChangeType, and if
+        /// that fails the parsed value is returned unchanged.
         /// </summary>
         private static object ParseValueDynamic(TargetRule rule, Type targetType)
         {
@@ -1243,6 +1244,15 @@ namespace OmniReplacer
             // A rule with no parsed value gives null, which every caller treats as nothing to
             // apply.
             if (rule.ParsedValue == null) return null;
+            // The entry picked from an array resolves as that single Value would, so a file name
+            // loads its asset.
+            if (rule.Value is JArray arr && !targetType.IsArray && !typeof(System.Collections.IList).IsAssignableFrom(targetType))
+            {
+                if (arr.Count == 0) return null;
+                var pick = new TargetRule { Value = arr[_rng.Next(arr.Count)] };
+                pick.BakeValue();
+                return ParseValueDynamic(pick, targetType);
+            }
             if (targetType == typeof(Sprite) && !string.IsNullOrEmpty(rule.BakedString))
                 return ResourceManager.GetSprite(rule.BakedString);
             if (targetType == typeof(Mesh) && !string.IsNullOrEmpty(rule.BakedString))
@@ -1259,9 +1269,6 @@ namespace OmniReplacer
             if (rule.Value != null && (rule.Value.Type == JTokenType.Object || rule.Value.Type == JTokenType.Array))
             {
                 JToken tok = rule.Value;
-                if (tok is JArray arr && !targetType.IsArray && !typeof(System.Collections.IList).IsAssignableFrom(targetType))
-                    tok = arr.Count > 0 ? arr[_rng.Next(arr.Count)] : null;
-                if (tok == null) return null;
                 try { return tok.ToObject(targetType); }
                 catch { return null; }
             }

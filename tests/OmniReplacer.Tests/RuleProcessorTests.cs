@@ -130,5 +130,14 @@ namespace OmniReplacer.Tests
             using var game = new TestGame(Rules("""{ "Root": "Crate", "Path": "Lid", "ComponentType": "Image", "PropertyName": "color", "Value": 1 }"""), Build).Start().Settle();
             Assert.Single(game.Log.Split('\n'), l => l.Contains("Rule found nothing: Image color — path 'Lid' under root 'Crate'"));
         }
+
+        [Fact]
+        public void RandomPick_LoadsThePickedFileAsASingleValueWould()
+        {
+            using var game = new TestGame(Rules("""{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": ["p1.wav", "p2.wav"] }"""));
+            foreach (var name in new[] { "p1.wav", "p2.wav" }) File.WriteAllBytes(Asset("Audio", name), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
+            game.Start().Settle();
+            Assert.Contains(Find("Pickup").GetComponent<AudioSource>().clip?.name, new[] { "p1.wav", "p2.wav" });
+        }
     }
 }
