@@ -302,9 +302,11 @@ namespace OmniReplacer
             _goComponentCache.Clear();
             Transform rootT = root.transform;
 
-            // Scene and enabled checks for this group and the next happen inside MatchAndApply.
+            // Scene and enabled checks for this group and the next happen inside MatchAndApply. The
+            // rules are keyed by the name without "[n]", so the root's index is checked here.
             if (_config.RulesByRoot.TryGetValue(root.name, out var byRoot))
-                for (int i = 0; i < byRoot.Count; i++) MatchAndApply(rootT, byRoot[i], fastImmediate);
+                for (int i = 0; i < byRoot.Count; i++)
+                    if (TargetRule.MatchesSiblingIndex(rootT, byRoot[i].RootIndex)) MatchAndApply(rootT, byRoot[i], fastImmediate);
 
             for (int b = 0; b < _config.RulesByRootContains.Count; b++)
             {

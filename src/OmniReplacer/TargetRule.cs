@@ -350,18 +350,18 @@ namespace OmniReplacer
 
         /// <summary>
         /// The index counts only same-named siblings: with children [X, Y, X], the second X has
-        /// index 1. For a scene root, GetSiblingIndex counts all roots instead. The method returns
+        /// index 1. A scene root counts the same-named roots of its scene. The method returns
         /// false if t is not found under its parent.
         /// </summary>
         internal static bool MatchesSiblingIndex(Transform t, int idx)
         {
             if (idx < 0) return true;
             Transform p = t.parent;
-            if (p == null) return t.GetSiblingIndex() == idx;
+            var roots = p == null ? t.gameObject.scene.GetRootGameObjects() : null;
             int n = 0;
-            for (int i = 0; i < p.childCount; i++)
+            for (int i = 0; i < (p != null ? p.childCount : roots.Length); i++)
             {
-                Transform c = p.GetChild(i);
+                Transform c = p != null ? p.GetChild(i) : roots[i].transform;
                 if (c == t) return n == idx;
                 if (c.name == t.name) n++;
             }

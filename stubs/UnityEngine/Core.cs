@@ -121,8 +121,9 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        internal SceneData scene;
+        internal SceneData sceneData;
         public Transform transform { get; }
+        public Scene scene => new Scene { data = sceneData };
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, SceneManager.ActiveScene) { }
@@ -137,7 +138,7 @@ namespace UnityEngine
             this.name = name;
             transform = new Transform { owner = this };
             components.Add(transform);
-            this.scene = scene;
+            sceneData = scene;
             scene?.roots.Add(this);
         }
 
@@ -198,8 +199,8 @@ namespace UnityEngine
 
         internal void MoveToScene(SceneData target)
         {
-            if (transform.parent == null) { scene?.roots.Remove(this); target?.roots.Add(this); }
-            scene = target;
+            if (transform.parent == null) { sceneData?.roots.Remove(this); target?.roots.Add(this); }
+            sceneData = target;
             for (int i = 0; i < transform.childCount; i++) transform.GetChild(i).gameObject.MoveToScene(target);
         }
 
@@ -261,18 +262,16 @@ namespace UnityEngine
         {
             if (_parent == newParent) return;
             if (_parent != null) _parent._children.Remove(this);
-            else gameObject.scene?.roots.Remove(gameObject);
+            else gameObject.sceneData?.roots.Remove(gameObject);
             _parent = newParent;
             if (newParent != null)
             {
                 newParent._children.Add(this);
-                gameObject.scene = null;
-                gameObject.MoveToScene(newParent.gameObject.scene);
+                gameObject.sceneData = null;
+                gameObject.MoveToScene(newParent.gameObject.sceneData);
             }
-            else gameObject.scene?.roots.Add(gameObject);
+            else gameObject.sceneData?.roots.Add(gameObject);
         }
-
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : gameObject.scene?.roots.IndexOf(gameObject) ?? 0;
 
         /// <summary>Follows a slash-separated path of child names below this transform.</summary>
         public Transform Find(string n)
@@ -291,7 +290,7 @@ namespace UnityEngine
         internal void Detach()
         {
             if (_parent != null) _parent._children.Remove(this);
-            else gameObject.scene?.roots.Remove(gameObject);
+            else gameObject.sceneData?.roots.Remove(gameObject);
         }
     }
 

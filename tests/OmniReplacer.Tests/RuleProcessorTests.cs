@@ -132,6 +132,16 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
+        public void RootIndex_CountsOnlySameNamedRootsInTheFullScan()
+        {
+            void Build() { Make("Dup", typeof(Image)); Make("Other"); Make("Dup", typeof(Image)); }
+            using var game = new TestGame(Rules($$"""{ "Root": "Dup[1]", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }"""), Build).Start().Settle();
+            var dups = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Where(g => g.name == "Dup").ToArray();
+            Assert.Equal(Color.white, dups[0].GetComponent<Image>().color);
+            Assert.Equal(Red, dups[1].GetComponent<Image>().color);
+        }
+
+        [Fact]
         public void RandomPick_LoadsThePickedFileAsASingleValueWould()
         {
             using var game = new TestGame(Rules("""{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": ["p1.wav", "p2.wav"] }"""));
