@@ -16,7 +16,7 @@ namespace OmniReplacer.Tests
             File.WriteAllText(path, json);
             var config = new ConfigManager(path);
             config.EnableWatcher(false);
-            Assert.True(RunUntil(() => config.Rules.Count > 0, 60));
+            Assert.True(RunUntil(() => config.Rules.Count > 0));
             return config;
         }
 
@@ -93,7 +93,7 @@ namespace OmniReplacer.Tests
             var before = config.Rules;
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "other", "rules.json"), """{ "TargetRules": [ { "Root": "B", "PropertyName": "p", "Chance": "often" } ] }""");
             config.ReloadConfig(true);
-            Assert.True(RunUntil(() => game.Log.Contains("Erro ao ler JSON"), 60));
+            Assert.True(RunUntil(() => game.Log.Contains("Erro ao ler JSON")));
             Assert.Same(before, config.Rules);
         }
 
