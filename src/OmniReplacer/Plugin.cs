@@ -79,13 +79,15 @@ namespace OmniReplacer
             catch (Exception ex) { Log.LogError($"Awake error: {ex}"); }
         }
         /// <summary>
-        /// Rules baked while the clips were still loading get them once the preload is done.
+        /// Rules baked while the clips were still loading get them once the preload is done. During
+        /// a burst nothing is applied yet and the scan that ends it uses the new values, so only a
+        /// preload that ends after the burst reapplies.
         /// </summary>
         private IEnumerator PreloadAudioClips()
         {
             yield return ResourceManager.PreloadAudioClips();
             _config.RebakeRules();
-            ReapplyAll();
+            if (!IsBursting) ReapplyAll();
         }
         /// <summary>
         /// The active-scene check covers a scene that loaded before sceneLoaded was hooked, because
