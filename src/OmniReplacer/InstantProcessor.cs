@@ -283,9 +283,10 @@ namespace OmniReplacer
             }
             if (_candidateRules.Count == 0)
             {
-                // Once recorded, every later call for a root with this name returns at the top
-                // until ClearRuleCache runs.
-                _noMatchRootNames.Add(currentRootName);
+                // A name is recorded only when no rule can match it, not when this root's sibling
+                // index alone ruled the rules out. Once recorded, every later call for a root with
+                // this name returns at the top until ClearRuleCache runs.
+                if (filtered.Count == 0) _noMatchRootNames.Add(currentRootName);
                 return;
             }
 

@@ -132,13 +132,20 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void RootIndex_CountsOnlySameNamedRootsInTheFullScan()
+        public void RootIndex_CountsOnlySameNamedRootsInTheFullScanAndForNewRoots()
         {
             void Build() { Make("Dup", typeof(Image)); Make("Other"); Make("Dup", typeof(Image)); }
-            using var game = new TestGame(Rules($$"""{ "Root": "Dup[1]", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }"""), Build).Start().Settle();
+            using var game = new TestGame(Rules(
+                $$"""{ "Root": "Dup[1]", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""",
+                $$"""{ "Root": "Late[1]", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }"""), Build).Start().Settle();
             var dups = UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects().Where(g => g.name == "Dup").ToArray();
             Assert.Equal(Color.white, dups[0].GetComponent<Image>().color);
             Assert.Equal(Red, dups[1].GetComponent<Image>().color);
+            var first = Make("Late", typeof(Image));
+            EngineLoop.RunFrames(10);
+            var second = Make("Late", typeof(Image));
+            Assert.True(RunUntil(() => second.GetComponent<Image>().color == Red, 30));
+            Assert.Equal(Color.white, first.GetComponent<Image>().color);
         }
 
         [Fact]
