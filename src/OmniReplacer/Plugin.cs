@@ -74,19 +74,19 @@ namespace OmniReplacer
                 // and ShouldScanRoot can rely on _config.
                 CoreScannerPlugin.Instance?.Subscribe(OnObjectScanned, ShouldScanRoot, typeof(Transform));
                 Log.LogInfo("Omni Replacer loaded!");
-                StartCoroutine(PreloadAudioClips());
+                StartCoroutine(RebakeAfterAudio(ResourceManager.PreloadAudioClips()));
             }
             catch (Exception ex) { Log.LogError($"Awake error: {ex}"); }
         }
         /// <summary>
-        /// Rules baked while the clips were still loading get them once the preload is done. During
-        /// a burst nothing is applied yet and the scan that ends it uses the new values, so only a
-        /// preload that ends after the burst reapplies.
+        /// Rules get the clips once the start-up preload or a reload has loaded them. During a
+        /// burst nothing is applied yet and the scan that ends it uses the new values, so only a
+        /// load that ends after the burst reapplies.
         /// </summary>
-        private IEnumerator PreloadAudioClips()
+        private IEnumerator RebakeAfterAudio(IEnumerator loadAudio)
         {
-            yield return ResourceManager.PreloadAudioClips();
-            _config.RebakeRules();
+            yield return loadAudio;
+            _config?.RebakeRules();
             if (!IsBursting) ReapplyAll();
         }
         /// <summary>
@@ -121,16 +121,17 @@ namespace OmniReplacer
 
         /// <summary>
         /// Scene and profiler settings are applied again and textures are rebuilt before
-        /// ReapplyAll, so the new pass uses the reloaded config.
+        /// ReapplyAll, so the new pass uses the reloaded config; audio files added since are
+        /// loaded after it, and the rules are baked again once they are in.
         /// </summary>
         private void OnConfigReloaded()
         {
-            StartCoroutine(ResourceManager.ReloadAudioClips());
             if (_config != null && _config.SceneSettings != null)
                 SceneSettingsApplier.ApplyAll(_config.SceneSettings);
             if (_config != null) InstantProcessor.SetProfiler(_config.ProfilerEnabled, _config.ProfilerSlowThresholdMs);
             _processor?.PreloadTextures();
             ReapplyAll();
+            StartCoroutine(RebakeAfterAudio(ResourceManager.ReloadAudioClips()));
         }
 
         public static void EnqueueAction(Action a)
@@ -200,13 +201,13 @@ namespace OmniReplacer
                 _processor?.PreloadTextures();
                 ReapplyAll();
             }
-            // Textures, audio and baked rules are refreshed without rereading the settings file.
+            // Textures, audio and baked rules are refreshed without rereading the settings file;
+            // the rules are baked again once the audio has loaded.
             if (UnityEngine.Input.GetKeyDown(_config != null ? _config.ReloadAssetsKey : KeyCode.F7))
             {
                 ResourceManager.RefreshChangedTextures();
-                StartCoroutine(ResourceManager.ReloadAudioClips());
-                _config?.RebakeRules();
                 ReapplyAll();
+                StartCoroutine(RebakeAfterAudio(ResourceManager.ReloadAudioClips()));
             }
 
             // For 0.25 s after any toggle, every toggle key is ignored. Several keys pressed in

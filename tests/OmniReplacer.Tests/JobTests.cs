@@ -197,8 +197,11 @@ namespace OmniReplacer.Tests
             var enemy = Find("Enemy_01").GetComponent<SpriteRenderer>();
             Assert.Equal(Red, image.color);
 
-            File.WriteAllText(ConfigFile, Rules($$"""{ "Root": "Enemy_01", "ComponentType": "SpriteRenderer", "PropertyName": "color", "Value": {{GreenJson}} }"""));
-            Assert.True(RunUntil(() => enemy.color == Green && image.color == Color.white));
+            // A clip file added after start loads with the reload that names it.
+            File.WriteAllBytes(Asset("Audio", "job10.wav"), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
+            File.WriteAllText(ConfigFile, Rules($$"""{ "Root": "Enemy_01", "ComponentType": "SpriteRenderer", "PropertyName": "color", "Value": {{GreenJson}} }""",
+                """{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": "job10.wav" }"""));
+            Assert.True(RunUntil(() => enemy.color == Green && image.color == Color.white && Find("Pickup").GetComponent<AudioSource>().clip?.name == "job10.wav"));
 
             File.WriteAllText(ConfigFile, "{ \"TargetRules\": [ oops");
             Assert.True(RunUntil(() => game.Log.Contains("Erro ao ler JSON")));
@@ -212,7 +215,8 @@ namespace OmniReplacer.Tests
             const string settings = "\"Hotkeys\": { \"ReloadConfig\": \"F9\" }, \"GroupToggles\": { \"g\": \"ui\" }";
             using var game = new TestGame(Config(settings,
                 $$"""{ "Root": "PlayerUI", "Group": "ui", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""",
-                """{ "Root": "Photo", "ComponentType": "RawImage", "PropertyName": "texture", "Value": "job11.png" }"""),
+                """{ "Root": "Photo", "ComponentType": "RawImage", "PropertyName": "texture", "Value": "job11.png" }""",
+                """{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": "job11.wav" }"""),
                 () => { DemoScene.Build(); Make("Photo", typeof(RawImage)); });
             File.WriteAllBytes(Asset("Textures", "job11.png"), Png(4, 4));
             game.Start().Settle();
@@ -226,11 +230,12 @@ namespace OmniReplacer.Tests
             Input.PressKey(KeyCode.G);
             Assert.True(RunUntil(() => image.color == Red));
 
-            // F7 picks up a texture that changed on disk.
+            // F7 picks up a texture that changed on disk and a clip added after start.
             File.WriteAllBytes(Asset("Textures", "job11.png"), Png(8, 8));
             File.SetLastWriteTimeUtc(Asset("Textures", "job11.png"), System.DateTime.UtcNow.AddMinutes(1));
+            File.WriteAllBytes(Asset("Audio", "job11.wav"), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
             Input.PressKey(KeyCode.F7);
-            Assert.True(RunUntil(() => photo.texture.width == 8));
+            Assert.True(RunUntil(() => photo.texture.width == 8 && Find("Pickup").GetComponent<AudioSource>().clip?.name == "job11.wav"));
 
             // The rebound reload key rereads a config that was moved into place (which the watcher
             // does not report).
