@@ -670,6 +670,9 @@ public class ConfigManager {
                     var rc = nr == 1 && np == 1 ? r : (JToken)r.DeepClone();
                     if (roots != null) rc["Root"] = roots[i];
                     if (paths != null) rc["Path"] = paths[k];
+                    // As in the main config, only a JSON boolean false turns a rule off.
+                    var en = rc["Enabled"];
+                    if (en != null && en.Type == JTokenType.Boolean && !en.Value<bool>()) continue;
                     var rule = new TargetRule {
                         Id            = rc["Id"]?.ToString() ?? "",
                         Chance        = ParseChance(rc["Chance"]),

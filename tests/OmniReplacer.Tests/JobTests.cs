@@ -256,13 +256,13 @@ namespace OmniReplacer.Tests
         [Fact]
         public void Job12_SceneLoad_MakesGlobalPlusSceneFileTheRuleSet()
         {
-            string Rule(string root) => $$"""{ "TargetRules": [{ "Root": "{{root}}", "ComponentType": "SpriteRenderer", "PropertyName": "color", "Value": {{RedJson}} }] }""";
+            string Rule(string root, string enabled = "true") => $$"""{ "Root": "{{root}}", "Enabled": {{enabled}}, "ComponentType": "SpriteRenderer", "PropertyName": "color", "Value": {{RedJson}} }""";
             void Build() { DemoScene.Build(); Make("Ghost", typeof(SpriteRenderer)); }
             using var game = new TestGame(Rules()).Start().Settle();
             string dir = Path.Combine(Paths.ConfigPath, "JSONs");
-            File.WriteAllText(Path.Combine(dir, "global.json"), Rule("Enemy_01"));
-            File.WriteAllText(Path.Combine(dir, "Arena.json"), Rule("EnemyBoss"));
-            File.WriteAllText(Path.Combine(dir, "5.json"), Rule("Ghost"));
+            File.WriteAllText(Path.Combine(dir, "global.json"), Rules(Rule("Enemy_01"), Rule("Ghost", "false")));
+            File.WriteAllText(Path.Combine(dir, "Arena.json"), Rules(Rule("EnemyBoss")));
+            File.WriteAllText(Path.Combine(dir, "5.json"), Rules(Rule("Ghost")));
             Color ColourOf(string root) => Find(root).GetComponent<SpriteRenderer>().color;
 
             SceneManager.LoadScene("Arena", 5, Build);
