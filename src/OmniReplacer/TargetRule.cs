@@ -222,8 +222,9 @@ namespace OmniReplacer
             // rather than PathContains.
             CleanPathContains = IsDeepSearch ? CleanDeepTarget : FirstClean(PathContainsValues);
 
-            // Normalize: "m_FontColor" -> "fontcolor", "behavior.circleColor" -> "circlecolor"
-            NormalizedPropName = (PropertyName ?? "").ToLowerInvariant()
+            // Normalize: "m_FontColor" -> "fontcolor", "behavior.circleColor" -> "circlecolor";
+            // the serialized-field prefix "m_" is dropped from each member name first.
+            NormalizedPropName = System.Text.RegularExpressions.Regex.Replace((PropertyName ?? "").ToLowerInvariant(), @"(^|\.)m_", "$1")
                                                      .Replace("_", "")
                                                      .Replace("behavior.", "")
                                                      .Replace("behaviour.", "");

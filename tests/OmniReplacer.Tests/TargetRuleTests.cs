@@ -72,6 +72,7 @@ namespace OmniReplacer.Tests
 
         [Theory]
         [InlineData("Font_Color", "fontcolor", "fontcolor", true)]
+        [InlineData("m_FontColor", "fontcolor", "fontcolor", true)]
         [InlineData("textColor.a", "textcolor.a", "a", false)]
         [InlineData("behaviour.circleTint", "circletint", "circletint", true)]
         [InlineData("Materials[1]", "materials[1]", "materials", false)]
