@@ -1009,15 +1009,27 @@ namespace OmniReplacer
                     if (listAll == null) return false;
                     bool any = false;
                     for (int k = 0; k < listAll.Count; k++)
-                        if (listAll[k] != null && WalkAndSet(listAll[k], chain, i + 1, valueFn, valuesFn, originals)) any = true;
+                    {
+                        object elem = listAll[k];
+                        if (elem != null && WalkAndSet(elem, chain, i + 1, valueFn, valuesFn, originals)) { any = true; if (elem is ValueType) listAll[k] = elem; }
+                    }
                     return any;
                 }
+                // A struct is reached as a boxed copy, so the rest of the chain is set on the copy,
+                // which is then stored back where it came from.
                 if (step.Index >= 0)
                 {
                     var list2 = val as IList;
                     if (list2 == null || step.Index >= list2.Count) return false;
                     currentObj = list2[step.Index];
+                    if (currentObj is ValueType)
+                    {
+                        if (!WalkAndSet(currentObj, chain, i + 1, valueFn, valuesFn, originals)) return false;
+                        list2[step.Index] = currentObj;
+                        return true;
+                    }
                 }
+                else if (val is ValueType) return WalkAndSet(val, chain, i + 1, valueFn, valuesFn, originals) && SetMemberValue(currentObj, step.Member, val);
                 else currentObj = val;
                 if (currentObj == null) return false;
             }
@@ -1176,15 +1188,21 @@ namespace OmniReplacer
                     var listAll = val as IList;
                     if (listAll == null) return;
                     for (int k = 0; k < listAll.Count; k++)
-                        if (listAll[k] != null) RestoreLeaves(listAll[k], chain, i + 1, vals);
+                    {
+                        object elem = listAll[k];
+                        if (elem != null) { RestoreLeaves(elem, chain, i + 1, vals); if (elem is ValueType) listAll[k] = elem; }
+                    }
                     return;
                 }
+                // Boxed structs are stored back, as in WalkAndSet.
                 if (step.Index >= 0)
                 {
                     var list2 = val as IList;
                     if (list2 == null || step.Index >= list2.Count) return;
                     currentObj = list2[step.Index];
+                    if (currentObj is ValueType) { RestoreLeaves(currentObj, chain, i + 1, vals); list2[step.Index] = currentObj; return; }
                 }
+                else if (val is ValueType) { RestoreLeaves(val, chain, i + 1, vals); SetMemberValue(currentObj, step.Member, val); return; }
                 else currentObj = val;
                 if (currentObj == null) return;
             }
@@ -1238,7 +1256,7 @@ namespace OmniReplacer
         /// the baked string through ResourceManager, enum names are parsed ignoring case, and
         /// strings, objects, colours and textures take the parsed value as it is. JSON objects and
         /// arrays are deserialised to the type. Other values go through Convert.ChangeType, and if
-        /// that fails the parsed value is returned unchanged.
+        /// that fails the parsed value is returned unchanged when the member can hold it, else null.
         /// </summary>
         private static object ParseValueDynamic(TargetRule rule, Type targetType)
         {
@@ -1276,7 +1294,7 @@ namespace OmniReplacer
             }
             try { return Convert.ChangeType(rule.ParsedValue, targetType); }
             catch { }
-            return rule.ParsedValue;
+            return targetType.IsInstanceOfType(rule.ParsedValue) ? rule.ParsedValue : null;
         }
 
         /// <summary>

@@ -1008,7 +1008,7 @@ namespace UniversalReplacer
             }
 
             try { return Convert.ChangeType(rule.ParsedValue, targetType); }
-            catch { return rule.ParsedValue; }
+            catch { return targetType.IsInstanceOfType(rule.ParsedValue) ? rule.ParsedValue : null; }
         }
 
         // Per-element-type accessor for the element's `time` key, cached so the reflection lookup

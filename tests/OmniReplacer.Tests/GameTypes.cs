@@ -16,6 +16,7 @@ namespace OmniReplacer.Tests
     {
         public Mood mood;
         public float speed = 1f;
+        public Vector2 aim;
         public List<Cue> cues = new List<Cue> { new Cue { text = "a", time = 0f }, new Cue { text = "b", time = 0.5f }, new Cue { text = "c", time = 1f } };
         public Cue[] marks = { new Cue { text = "x", time = 0f }, new Cue { text = "y", time = 2f } };
     }

@@ -78,7 +78,7 @@ namespace OmniReplacer.Tests
         [Fact]
         public void Job04_Reflection_WritesDeepMembers()
         {
-            void Build() { foreach (var n in "ABCDEFGHI") Make(n.ToString(), typeof(Brain)); }
+            void Build() { foreach (var n in "ABCDEFGHIJ") Make(n.ToString(), typeof(Brain)); Make("K", typeof(SubtitledAudioSource)); }
             string Rule(string root, string member, string value) => $$"""{ "Root": "{{root}}", "ComponentType": "Brain", "PropertyName": "{{member}}", "Value": {{value}} }""";
             using var game = new TestGame(Rules(
                 Rule("A", "cues[1].text", "\"B!\""),
@@ -89,7 +89,10 @@ namespace OmniReplacer.Tests
                 Rule("F", "cues", "[{ \"text\": \"only\", \"time\": 9 }]"),
                 Rule("G", "mood", "\"angry\""),
                 Rule("H", "speed", "[3, 4]"),
-                Rule("I", "enabled", "false")), Build).Start().Settle();
+                Rule("I", "enabled", "false"),
+                Rule("J", "aim.x", "3"),
+                """{ "Root": "K", "ComponentType": "SubtitledAudioSource", "PropertyName": "subtitles", "Value": "fast" }""",
+                """{ "Root": "K", "ComponentType": "SubtitledAudioSource", "PropertyName": "enabled", "Value": false }"""), Build).Start().Settle();
 
             string Texts(string root) => string.Join(",", Find(root).GetComponent<Brain>().cues.Select(c => c.text));
             Assert.Equal("a,B!,c", Texts("A"));
@@ -101,6 +104,9 @@ namespace OmniReplacer.Tests
             Assert.Equal(Mood.Angry, Find("G").GetComponent<Brain>().mood);
             Assert.Contains(Find("H").GetComponent<Brain>().speed, new[] { 3f, 4f });
             Assert.False(Find("I").GetComponent<Brain>().enabled);
+            Assert.Equal(new Vector2(3, 0), Find("J").GetComponent<Brain>().aim);
+            // A value the member cannot hold is skipped, and the root's next rule still applies.
+            Assert.False(Find("K").GetComponent<SubtitledAudioSource>().enabled);
         }
 
         [Fact]
@@ -319,16 +325,21 @@ namespace OmniReplacer.Tests
             using var game = new TestGame(Config("\"GroupToggles\": { \"F1\": \"look\" }",
                 $$"""{ "Root": "PlayerUI", "Group": "look", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""",
                 $$"""{ "Root": "Weapon", "Group": "look", "ComponentType": "Renderer", "PropertyName": "_Color", "Value": {{RedJson}} }""",
-                """{ "Root": "SubtitleSource", "Group": "look", "ComponentType": "SubtitledAudioSource", "PropertyName": "subtitles.lines[0].subtitle", "Value": "Hi" }""")).Start().Settle();
+                """{ "Root": "SubtitleSource", "Group": "look", "ComponentType": "SubtitledAudioSource", "PropertyName": "subtitles.lines[0].subtitle", "Value": "Hi" }""",
+                """{ "Root": "Robot", "Group": "look", "ComponentType": "Brain", "PropertyName": "aim.x", "Value": 3 }"""),
+                () => { DemoScene.Build(); Make("Robot", typeof(Brain)); });
+            game.Start().Settle();
             var image = Find("PlayerUI").GetComponent<Image>();
             var renderer = Find("Weapon").GetComponent<MeshRenderer>();
             var lines = Find("SubtitleSource").GetComponent<SubtitledAudioSource>().subtitles.lines;
-            Assert.True(image.color == Red && renderer.HasPropertyBlock() && lines[0].subtitle == "Hi");
+            var brain = Find("Robot").GetComponent<Brain>();
+            Assert.True(image.color == Red && renderer.HasPropertyBlock() && lines[0].subtitle == "Hi" && brain.aim.x == 3);
 
             Input.PressKey(KeyCode.F1);
             Assert.True(RunUntil(() => image.color == Color.white));
             Assert.False(renderer.HasPropertyBlock());
             Assert.Equal("Line 0", lines[0].subtitle);
+            Assert.Equal(0f, brain.aim.x);
         }
 
         [Fact]
