@@ -1361,11 +1361,12 @@ namespace OmniReplacer
         /// </summary>
         private static void RevertGraphic(Component comp, TargetRule rule, object orig)
         {
-            if (!(comp is Graphic g) || orig == null) return;
+            if (!(comp is Graphic g)) return;
             if (orig is Color c) { if (g.color != c) g.color = c; }
-            else if (comp is Text tx && orig is string s0) tx.text = s0;
-            else if (comp is Image im && orig is Sprite s) im.sprite = s;
-            else if (comp is RawImage im2 && orig is Texture2D t) im2.texture = t;
+            // A null original is restored too: the text, sprite or texture was empty before.
+            else if (comp is Text tx && (orig == null || orig is string)) tx.text = (string)orig;
+            else if (comp is Image im && (orig == null || orig is Sprite)) im.sprite = (Sprite)orig;
+            else if (comp is RawImage im2 && (orig == null || orig is Texture2D)) im2.texture = (Texture2D)orig;
         }
 
         /// <summary>

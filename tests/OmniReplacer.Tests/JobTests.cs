@@ -241,7 +241,7 @@ namespace OmniReplacer.Tests
             File.SetLastWriteTimeUtc(Asset("Textures", "job11.png"), System.DateTime.UtcNow.AddMinutes(1));
             File.WriteAllBytes(Asset("Audio", "job11.wav"), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
             Input.PressKey(KeyCode.F7);
-            Assert.True(RunUntil(() => photo.texture.width == 8 && Find("Pickup").GetComponent<AudioSource>().clip?.name == "job11.wav"));
+            Assert.True(RunUntil(() => photo.texture != null && photo.texture.width == 8 && Find("Pickup").GetComponent<AudioSource>().clip?.name == "job11.wav"));
 
             // The rebound reload key rereads a config that was moved into place (which the watcher
             // does not report).
@@ -326,20 +326,24 @@ namespace OmniReplacer.Tests
                 $$"""{ "Root": "PlayerUI", "Group": "look", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""",
                 $$"""{ "Root": "Weapon", "Group": "look", "ComponentType": "Renderer", "PropertyName": "_Color", "Value": {{RedJson}} }""",
                 """{ "Root": "SubtitleSource", "Group": "look", "ComponentType": "SubtitledAudioSource", "PropertyName": "subtitles.lines[0].subtitle", "Value": "Hi" }""",
-                """{ "Root": "Robot", "Group": "look", "ComponentType": "Brain", "PropertyName": "aim.x", "Value": 3 }"""),
-                () => { DemoScene.Build(); Make("Robot", typeof(Brain)); });
+                """{ "Root": "Robot", "Group": "look", "ComponentType": "Brain", "PropertyName": "aim.x", "Value": 3 }""",
+                """{ "Root": "Photo", "Group": "look", "ComponentType": "RawImage", "PropertyName": "texture", "Value": "job15.png" }"""),
+                () => { DemoScene.Build(); Make("Robot", typeof(Brain)); Make("Photo", typeof(RawImage)); });
+            File.WriteAllBytes(Asset("Textures", "job15.png"), Png(2, 2));
             game.Start().Settle();
             var image = Find("PlayerUI").GetComponent<Image>();
             var renderer = Find("Weapon").GetComponent<MeshRenderer>();
             var lines = Find("SubtitleSource").GetComponent<SubtitledAudioSource>().subtitles.lines;
             var brain = Find("Robot").GetComponent<Brain>();
-            Assert.True(image.color == Red && renderer.HasPropertyBlock() && lines[0].subtitle == "Hi" && brain.aim.x == 3);
+            var photo = Find("Photo").GetComponent<RawImage>();
+            Assert.True(image.color == Red && renderer.HasPropertyBlock() && lines[0].subtitle == "Hi" && brain.aim.x == 3 && photo.texture != null);
 
             Input.PressKey(KeyCode.F1);
             Assert.True(RunUntil(() => image.color == Color.white));
             Assert.False(renderer.HasPropertyBlock());
             Assert.Equal("Line 0", lines[0].subtitle);
             Assert.Equal(0f, brain.aim.x);
+            Assert.Null(photo.texture);
         }
 
         [Fact]
