@@ -258,7 +258,7 @@ namespace OmniReplacer
                 for (int i = 0; i < _config.Rules.Count; i++)
                 {
                     var rule = _config.Rules[i];
-                    if (!rule.AddComponent || !rule.MatchesScene()) continue;
+                    if (!rule.AddComponent || !rule.MatchesScene() || !IsRuleEnabled(rule)) continue;
                     // A root passes by exact name when RootExact is set, or by matching any
                     // RootContainsPartSets entry. A match on an exclusion part set rejects it, as
                     // does a wrong sibling index; a negative RootIndex accepts any position.
@@ -708,6 +708,8 @@ namespace OmniReplacer
                 try
                 {
                     Component added = go.AddComponent(acType);
+                    // Later rules for this object find the new component instead of adding another.
+                    comps.Add(added);
                     Plugin.Log.LogInfo($"AddComponent: created {acType.Name} on {go.name}");
                     // With no property path, adding the component is the whole effect and nothing
                     // is cached.
@@ -720,7 +722,12 @@ namespace OmniReplacer
                         MaterialIndex = rule.MaterialIndex
                     };
                     // The new component is patched by reflection only, not by the dedicated
-                    // patchers above.
+                    // patchers above. The member type is kept as above, so enforcement can parse
+                    // the value again.
+                    var acChain = ResolveChain(acType, rule.PropertyName);
+                    var acLast = acChain?[acChain.Count - 1];
+                    Type acFinalType = acLast == null ? null : acLast.Member is PropertyInfo ap ? ap.PropertyType : ((FieldInfo)acLast.Member).FieldType;
+                    if (acLast != null && (acLast.Index >= 0 || acLast.All)) acFinalType = ElementType(acFinalType) ?? acFinalType;
                     if (TryPatchViaReflection(added, rule, out object orig))
                         _cache[cacheKey] = new CachedState
                         {
@@ -728,7 +735,8 @@ namespace OmniReplacer
                             Rule = rule,
                             OriginalValue = orig,
                             RevertAction = RevertReflection,
-                            Chain = ResolveChain(acType, rule.PropertyName)
+                            Chain = acChain,
+                            FinalMemberType = acFinalType
                         };
                     else
                         Plugin.Log.LogWarning($"AddComponent: '{rule.PropertyName}' did not apply on new {acType.Name} ({go.name}) — check the member names.");

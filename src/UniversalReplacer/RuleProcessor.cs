@@ -421,10 +421,14 @@ namespace UniversalReplacer
                     var addKey = new CacheKey { InstanceID = added.GetInstanceID(), Rule = rule,
                                                 PropertyName = rule.PropertyName,
                                                 MaterialIndex = rule.MaterialIndex };
+                    var addChain = ResolveChain(addType, rule.PropertyName);
+                    var addLast = addChain?[addChain.Count - 1];
+                    Type addMemberType = addLast == null ? null : addLast.Member is PropertyInfo ap ? ap.PropertyType : ((FieldInfo)addLast.Member).FieldType;
+                    if (addLast != null && (addLast.Index >= 0 || addLast.All)) addMemberType = ElementType(addMemberType) ?? addMemberType;
                     if (TryPatchViaReflection(added, rule, out var addOrig))
                         _cache[addKey] = new CachedState { Target = added, Rule = rule,
                             OriginalValue = addOrig, RevertAction = RevertReflection,
-                            Chain = ResolveChain(addType, rule.PropertyName) };
+                            Chain = addChain, FinalMemberType = addMemberType };
                     else
                         Plugin.Log.LogWarning("AddComponent: '" + rule.PropertyName + "' did not apply on new " + addType.Name + " (" + go.name + ") — check the member names.");
                 }

@@ -135,11 +135,23 @@ namespace OmniReplacer.Tests
         [Fact]
         public void Job06_AddComponent_AddsTheMissingComponentAndSetsItsMember()
         {
-            using var game = new TestGame(Rules(
-                """{ "Root": "Robot", "ComponentType": "Brain", "AddComponent": true, "PropertyName": "speed", "Value": 5 }"""),
+            using var game = new TestGame(Config("\"GroupToggles\": { \"F2\": \"drones\" }",
+                """{ "Root": "Robot", "ComponentType": "Brain", "AddComponent": true, "PropertyName": "speed", "Value": 5 }""",
+                """{ "Root": "Robot", "ComponentType": "Brain", "AddComponent": true, "PropertyName": "mood", "Value": "Angry" }""",
+                """{ "Root": "Drone", "Group": "drones", "ComponentType": "Brain", "AddComponent": true, "PropertyName": "speed", "Value": 2 }"""),
                 () => Make("Robot")).Start().Settle();
             Assert.True(RunUntil(() => Find("Robot").GetComponent<Brain>() != null));
-            Assert.Equal(5f, Find("Robot").GetComponent<Brain>().speed);
+            var brains = new System.Collections.Generic.List<Brain>();
+            Find("Robot").GetComponents(brains);
+            Assert.Single(brains);
+            Assert.Equal((5f, Mood.Angry), (brains[0].speed, brains[0].mood));
+
+            // A switched-off group adds nothing to roots that appear later.
+            Input.PressKey(KeyCode.F2);
+            Assert.True(RunUntil(() => game.Log.Contains("'drones' disabled") && !game.Plugin.IsBursting));
+            var drone = Make("Drone");
+            EngineLoop.RunFrames(30);
+            Assert.Null(drone.GetComponent<Brain>());
         }
 
         [Fact]
