@@ -637,11 +637,13 @@ namespace OmniReplacer
                 else
                 {
                     // Target mode parents the clone to the target and resets its local position,
-                    // rotation and scale, so it takes on the target's transform exactly.
-                    GameObject spawned = GameObject.Instantiate(prefab, go.transform);
-                    spawned.transform.localPosition = Vector3.zero;
-                    spawned.transform.localRotation = Quaternion.identity;
-                    spawned.transform.localScale = Vector3.one;
+                    // rotation and scale, so it takes on the target's transform exactly. When the
+                    // target is destroyed, the clone takes its place under the target's parent with
+                    // the target's local transform instead, so it is not destroyed with it.
+                    GameObject spawned = GameObject.Instantiate(prefab, destroyOriginal ? go.transform.parent : go.transform);
+                    spawned.transform.localPosition = destroyOriginal ? go.transform.localPosition : Vector3.zero;
+                    spawned.transform.localRotation = destroyOriginal ? go.transform.localRotation : Quaternion.identity;
+                    spawned.transform.localScale = destroyOriginal ? go.transform.localScale : Vector3.one;
                 }
                 if (destroyOriginal)
                 {

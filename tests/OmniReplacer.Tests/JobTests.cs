@@ -161,7 +161,8 @@ namespace OmniReplacer.Tests
             using var game = new TestGame(Rules(
                 Rule("SpawnT", "\"bundle\": \"props.bundle\", \"asset\": \"Crate\", \"instantiate_at\": \"target\""),
                 Rule("SpawnR", "\"bundle\": \"props.bundle\", \"asset\": \"Crate\", \"instantiate_at\": \"root\", \"destroy_original\": true"),
-                Rule("SpawnM", "\"bundle\": \"missing.bundle\", \"asset\": \"Crate\"")), () => { });
+                Rule("SpawnM", "\"bundle\": \"missing.bundle\", \"asset\": \"Crate\""),
+                Rule("SpawnD", "\"bundle\": \"props.bundle\", \"asset\": \"Crate\", \"instantiate_at\": \"target\", \"destroy_original\": true")), () => { });
             File.WriteAllText(Asset("Meshes", "props.bundle"), "GameObject Crate\n");
             game.Start().Settle();
 
@@ -171,6 +172,8 @@ namespace OmniReplacer.Tests
             var r = Make("SpawnR/Slot");
             r.transform.position = new Vector3(5, 0, 0);
             Make("SpawnM/Slot");
+            var d = Make("SpawnD/Slot");
+            d.transform.localPosition = new Vector3(0, 4, 0);
             EngineLoop.RunFrames(3);
 
             var child = t.transform.Find("Crate(Clone)");
@@ -180,6 +183,9 @@ namespace OmniReplacer.Tests
             Assert.Equal(new Vector3(5, 0, 0), loose.transform.position);
             Assert.True(r == null);
             Assert.Equal(0, Find("SpawnM/Slot").transform.childCount);
+            // A destroyed target leaves the clone in its place under its parent.
+            Assert.True(d == null);
+            Assert.Equal(new Vector3(0, 4, 0), Find("SpawnD/Crate(Clone)").transform.localPosition);
             Assert.Contains("prefab asset 'missing.bundle/Crate' not found", game.Log);
         }
 
