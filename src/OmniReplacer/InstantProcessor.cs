@@ -74,12 +74,12 @@ namespace OmniReplacer
         // RootExact is empty or equals that name and whose scene / group gates
         // pass. Populated lazily; cleared by ClearRuleCache().
         private static readonly Dictionary<string, List<TargetRule>> _filteredRulesByRoot =
-            new Dictionary<string, List<TargetRule>>(StringComparer.OrdinalIgnoreCase);
+            new Dictionary<string, List<TargetRule>>(StringComparer.Ordinal);
 
         // Root names that were checked and found to match NO candidate rule.
         // Cleared by ClearRuleCache().
         private static readonly HashSet<string> _noMatchRootNames =
-            new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            new HashSet<string>(StringComparer.Ordinal);
 
         /// <summary>
         /// Must run whenever the rule list, the scene or the group settings change, because the
