@@ -366,6 +366,7 @@ namespace OmniReplacer
             }
             if (outV.Count == 0 || tris.Count == 0) return null;
             var mesh = new Mesh { name = name };
+            if (outV.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32; // 16-bit indices reach 65535 corners at most
             mesh.vertices = outV.ToArray();
             mesh.triangles = tris.ToArray();
             if (hasUV && outUV.Count == outV.Count) mesh.uv = outUV.ToArray();

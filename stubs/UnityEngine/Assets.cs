@@ -85,6 +85,7 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
+        public UnityEngine.Rendering.IndexFormat indexFormat { get; set; }
 
         /// <summary>Per-vertex normals from the faces that share each vertex.</summary>
         public void RecalculateNormals()

@@ -30,6 +30,16 @@ namespace OmniReplacer.Tests
             var bare = ResourceManager.GetMesh("bare.obj");
             Assert.Equal(new Vector3(0, 0, 1), bare.normals[0]);
             Assert.Empty(bare.uv);
+            Assert.Equal(UnityEngine.Rendering.IndexFormat.UInt16, bare.indexFormat);
+
+            // Past 65535 corners the mesh needs 32-bit indices.
+            var big = new System.Text.StringBuilder();
+            for (int i = 0; i < 65538; i++) big.Append("v ").Append(i).Append(" 0 0\n");
+            for (int i = 1; i <= 65538; i += 3) big.Append("f ").Append(i).Append(' ').Append(i + 1).Append(' ').Append(i + 2).Append('\n');
+            File.WriteAllText(Asset("Meshes", "big.obj"), big.ToString());
+            var large = ResourceManager.GetMesh("big.obj");
+            Assert.Equal(65538, large.vertices.Length);
+            Assert.Equal(UnityEngine.Rendering.IndexFormat.UInt32, large.indexFormat);
         }
 
         [Fact]
