@@ -287,7 +287,8 @@ namespace OmniReplacer
                     if (bundle == null) { Plugin.Log.LogWarning("Failed to load bundle '" + name + "'"); return null; }
                     _meshBundles[name] = bundle; // keep the bundle referenced so its meshes stay valid while cached
                     Mesh mesh = bundle.LoadAllAssets<Mesh>().Length > 0 ? bundle.LoadAllAssets<Mesh>()[0] : null;
-                    if (mesh == null) Plugin.Log.LogWarning("Bundle '" + name + "' contains no Mesh asset.");
+                    // a bundle with no mesh is not cached, so it is unloaded here rather than by a refresh
+                    if (mesh == null) { Plugin.Log.LogWarning("Bundle '" + name + "' contains no Mesh asset."); bundle.Unload(true); _meshBundles.Remove(name); }
                     else mesh.name = name;
                     return mesh;
                 }
