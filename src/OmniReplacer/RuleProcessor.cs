@@ -1625,7 +1625,6 @@ namespace OmniReplacer
             // their order is whatever the dictionary yields.
             var keys = new List<CacheKey>(_cache.Keys);
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            int processed = 0;
             int scanned = 0;
 
             while (scanned < total && sw.Elapsed.TotalMilliseconds < EnforceChunkBudgetMs)
@@ -1663,11 +1662,10 @@ namespace OmniReplacer
                     state.EnforceFn = _ => state.EnforceValue;
                 }
                 WalkAndSet(state.Target, state.Chain, 0, state.EnforceFn, null, null);
-                processed++;
             }
-            // The cursor moves by the entries actually rewritten, not by those scanned: with the
-            // cursor at 8, 10 entries and 3 rewritten, the next slice starts at 1.
-            _enforceCursor = (_enforceCursor + processed) % total;
+            // The cursor moves by the entries scanned, skipped ones included: with the cursor at 8,
+            // 10 entries and 3 scanned, the next slice starts at 1.
+            _enforceCursor = (_enforceCursor + scanned) % total;
             for (int i = 0; i < _deadKeys.Count; i++) _cache.Remove(_deadKeys[i]);
         }
     }
