@@ -717,7 +717,11 @@ public class ConfigManager {
             NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName
         };
         // Debounce de 0.5s na main thread pra lidar com múltiplos eventos de escrita
-        _watcher.Changed += (s, e) => Plugin.EnqueueAction(() => { _reloadAt = Time.time + ReloadDebounceSeconds; });
+        FileSystemEventHandler onSave = (s, e) => Plugin.EnqueueAction(() => { _reloadAt = Time.time + ReloadDebounceSeconds; });
+        _watcher.Changed += onSave;
+        // Editors that save through a temp file renamed over the config, or delete and recreate it.
+        _watcher.Created += onSave;
+        _watcher.Renamed += (s, e) => onSave(s, e);
         // Se o watcher der erro, reativa sem estourar
         _watcher.Error += (s, e) => Plugin.EnqueueAction(() => { Plugin.Log.LogWarning("Config watcher error: " + e.GetException().Message + " — re-enabling."); try { _watcher.EnableRaisingEvents = true; } catch { } });
     }

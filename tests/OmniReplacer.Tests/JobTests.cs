@@ -261,15 +261,13 @@ namespace OmniReplacer.Tests
             Input.PressKey(KeyCode.F7);
             Assert.True(RunUntil(() => photo.texture != null && photo.texture.width == 8 && Find("Pickup").GetComponent<AudioSource>().clip?.name == "job11.wav"));
 
-            // The rebound reload key rereads a config that was moved into place (which the watcher
-            // does not report).
-            string moved = Path.Combine(game.Root, "next.json");
-            File.WriteAllText(moved, Config(settings, $$"""{ "Root": "PlayerUI", "ComponentType": "Image", "PropertyName": "color", "Value": {{GreenJson}} }"""));
-            File.Move(moved, ConfigFile, true);
+            // The rebound reload key rereads SceneSettings.json, which the watcher does not watch.
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "SceneSettings.json"), """[ { "haloStrength": 0.25 } ]""");
+            RenderSettings.haloStrength = 1f;
             EngineLoop.RunFrames(40);
-            Assert.Equal(Red, image.color);
+            Assert.Equal(1f, RenderSettings.haloStrength);
             Input.PressKey(KeyCode.F9);
-            Assert.True(RunUntil(() => image.color == Green));
+            Assert.True(RunUntil(() => RenderSettings.haloStrength == 0.25f && image.color == Red));
 
             // F8 writes the scene's rule file and loads it, which holds no rules yet.
             Input.PressKey(KeyCode.F8);
