@@ -51,6 +51,11 @@ namespace OmniReplacer
         public bool IsBursting;
         private float _burstCooldown;
         private float _groupToggleCooldown;
+        /// <summary>
+        /// The enforcer loop, stopped in OnDisable, since disabling a behaviour does not stop its
+        /// coroutines and OnEnable starts a new one.
+        /// </summary>
+        private Coroutine _enforcer;
 
         private void Awake()
         {
@@ -101,7 +106,7 @@ namespace OmniReplacer
                 _config.EnableWatcher(true);
                 _config.OnConfigReloaded += OnConfigReloaded;
             }
-            StartCoroutine(EnforcerLoop());
+            _enforcer = StartCoroutine(EnforcerLoop());
             if (SceneManager.GetActiveScene().isLoaded)
             {
                 if (_config != null && _config.SceneSettings != null)
@@ -111,6 +116,7 @@ namespace OmniReplacer
         }
         private void OnDisable()
         {
+            if (_enforcer != null) StopCoroutine(_enforcer);
             SceneManager.sceneLoaded -= OnSceneLoaded;
             if (_config != null)
             {

@@ -28,6 +28,7 @@ namespace UniversalReplacer
         public bool IsBursting = false;
         private float _burstCooldown = 0f;
         private float _addCompSweep = 0f;
+        private Coroutine _enforcer; // stopped in OnDisable: disabling does not stop coroutines, and OnEnable starts a new one
         private static readonly ConcurrentQueue<Action> _mainThreadQueue = new ConcurrentQueue<Action>();
         private static readonly Stopwatch _scanBudget = new Stopwatch();
 
@@ -62,7 +63,7 @@ namespace UniversalReplacer
                 _config.OnConfigReloaded += OnConfigReloaded;
             }
 
-            StartCoroutine(EnforcerLoop());
+            _enforcer = StartCoroutine(EnforcerLoop());
 
             if (SceneManager.GetActiveScene().isLoaded)
             {
@@ -74,6 +75,7 @@ namespace UniversalReplacer
 
         private void OnDisable()
         {
+            if (_enforcer != null) StopCoroutine(_enforcer);
             SceneManager.sceneLoaded -= OnSceneLoaded;
             if (_config != null)
             {

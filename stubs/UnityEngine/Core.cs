@@ -93,6 +93,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
+        public void StopCoroutine(Coroutine routine) => routine.done = true;
     }
 
     public class YieldInstruction { }
