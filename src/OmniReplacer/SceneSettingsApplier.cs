@@ -156,7 +156,7 @@ namespace OmniReplacer
             m.SetTexture("_MainTex", tex);          // the image
             // Each optional property is set only if the shader declares it, so shaders with a
             // different property set still build.
-            if (m.HasProperty("_Mapping"))    m.SetFloat("_Mapping", 0f);
+            if (m.HasProperty("_Mapping"))    m.SetFloat("_Mapping", 1f);  // latitude-longitude, not 6 frames
             if (m.HasProperty("_ImageType"))  m.SetFloat("_ImageType", 0f);
             if (m.HasProperty("_MirrorOnBack")) m.SetFloat("_MirrorOnBack", 0f);
             if (m.HasProperty("_Layout"))     m.SetFloat("_Layout", 0f);

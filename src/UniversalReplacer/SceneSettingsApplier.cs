@@ -156,7 +156,7 @@ namespace UniversalReplacer
             if (skyShader == null) { Plugin.Log.LogWarning("SceneSettings: 'Skybox/Panoramic' shader not in this build — skyboxImage can't be used."); return null; }
             var m = new Material(skyShader) { name = "OmniSkybox:" + name };
             m.SetTexture("_MainTex", tex);
-            if (m.HasProperty("_Mapping")) m.SetFloat("_Mapping", 0f); // Latitude Longitude Layout
+            if (m.HasProperty("_Mapping")) m.SetFloat("_Mapping", 1f); // Latitude Longitude Layout (0 is 6 Frames)
             if (m.HasProperty("_ImageType")) m.SetFloat("_ImageType", 0f); // 360 Degrees
             if (m.HasProperty("_MirrorOnBack")) m.SetFloat("_MirrorOnBack", 0f);
             if (m.HasProperty("_Layout")) m.SetFloat("_Layout", 0f);
