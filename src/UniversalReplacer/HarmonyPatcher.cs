@@ -38,7 +38,9 @@ namespace UniversalReplacer
 
         private static void TryProcess(UnityEngine.Object result)
         {
-            if (result is GameObject go && Plugin.Instance != null)
+            // A component cloned through its reference returns the component; its object is new too.
+            GameObject go = result is Component c ? c.gameObject : result as GameObject;
+            if (go != null && Plugin.Instance != null)
                 Plugin.Instance.HandleNewObjectInstant(go);
         }
     }
