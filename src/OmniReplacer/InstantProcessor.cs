@@ -522,9 +522,9 @@ namespace OmniReplacer
 
             // 1. UI Components
             Graphic uiG;
-            // Bit 1 selects UI Graphics. TryGetComponent returns a single component, so only one
-            // component of each kind per object is patched.
-            if ((rule.FastMask & 1) != 0 && go.TryGetComponent<Graphic>(out uiG))
+            // FastGraphic selects UI Graphics. TryGetComponent returns a single component, so only
+            // one component of each kind per object is patched.
+            if ((rule.FastMask & FastGraphic) != 0 && go.TryGetComponent<Graphic>(out uiG))
             {
                 if (!hasComponentType || uiG.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToGraphic(uiG, rule);
@@ -532,31 +532,32 @@ namespace OmniReplacer
 
             // 2. Renderers (covers TrailRenderer/LineRenderer via inheritance)
             Renderer rend;
-            // Bit 2 selects renderers, including the ParticleSystemRenderer of a particle object.
-            if ((rule.FastMask & 2) != 0 && go.TryGetComponent<Renderer>(out rend))
+            // FastRenderer selects renderers, including the ParticleSystemRenderer of a particle
+            // object.
+            if ((rule.FastMask & FastRenderer) != 0 && go.TryGetComponent<Renderer>(out rend))
             {
                 if (!hasComponentType || rend.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToRenderer(rend, rule);
             }
             Light lightComp;
-            // Bit 4 selects lights.
-            if ((rule.FastMask & 4) != 0 && go.TryGetComponent<Light>(out lightComp))
+            // FastLight selects lights.
+            if ((rule.FastMask & FastLight) != 0 && go.TryGetComponent<Light>(out lightComp))
             {
                 if (!hasComponentType || lightComp.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToLight(lightComp, rule);
             }
             ParticleSystem psComp;
-            // Bit 8 selects particle systems; ApplyToParticle also runs ApplyToRenderer on the
-            // particle renderer without a type-name test, so with bit 2 also set that renderer is
-            // processed twice.
-            if ((rule.FastMask & 8) != 0 && go.TryGetComponent<ParticleSystem>(out psComp))
+            // FastParticle selects particle systems; ApplyToParticle also runs ApplyToRenderer on
+            // the particle renderer without a type-name test, so with FastRenderer also set that
+            // renderer is processed twice.
+            if ((rule.FastMask & FastParticle) != 0 && go.TryGetComponent<ParticleSystem>(out psComp))
             {
                 if (!hasComponentType || psComp.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToParticle(psComp, rule);
             }
             AudioSource audioComp;
-            // Bit 16 selects audio sources.
-            if ((rule.FastMask & 16) != 0 && go.TryGetComponent<AudioSource>(out audioComp))
+            // FastAudio selects audio sources.
+            if ((rule.FastMask & FastAudio) != 0 && go.TryGetComponent<AudioSource>(out audioComp))
             {
                 if (!hasComponentType || audioComp.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToAudio(audioComp, rule);
@@ -867,7 +868,7 @@ namespace OmniReplacer
             // Also push the rule through the particle renderer's materials.
             if (ps.TryGetComponent<ParticleSystemRenderer>(out var psRend))
             {
-                // This renderer pass is not gated by FastMask bit 2 or by ComponentType.
+                // This renderer pass is not gated by FastRenderer or by ComponentType.
                 ApplyToRenderer(psRend, rule);
             }
         }

@@ -169,23 +169,23 @@ namespace UniversalReplacer
         private static void ApplyRuleToGameObject(GameObject go, TargetRule rule)
         {
             bool typed = !string.IsNullOrEmpty(rule.ComponentType);
-            if ((rule.FastMask & 1) != 0 && go.TryGetComponent<Graphic>(out var g))
+            if ((rule.FastMask & TargetRule.FastGraphic) != 0 && go.TryGetComponent<Graphic>(out var g))
                 if (!typed || g.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToGraphic(g, rule);
 
-            if ((rule.FastMask & 2) != 0 && go.TryGetComponent<Renderer>(out var r))
+            if ((rule.FastMask & TargetRule.FastRenderer) != 0 && go.TryGetComponent<Renderer>(out var r))
                 if (!typed || r.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToRenderer(r, rule);
 
-            if ((rule.FastMask & 4) != 0 && go.TryGetComponent<Light>(out var l))
+            if ((rule.FastMask & TargetRule.FastLight) != 0 && go.TryGetComponent<Light>(out var l))
                 if (!typed || l.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToLight(l, rule);
 
-            if ((rule.FastMask & 8) != 0 && go.TryGetComponent<ParticleSystem>(out var p))
+            if ((rule.FastMask & TargetRule.FastParticle) != 0 && go.TryGetComponent<ParticleSystem>(out var p))
                 if (!typed || p.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToParticle(p, rule);
 
-            if ((rule.FastMask & 16) != 0 && go.TryGetComponent<AudioSource>(out var a))
+            if ((rule.FastMask & TargetRule.FastAudio) != 0 && go.TryGetComponent<AudioSource>(out var a))
                 if (!typed || a.GetType().Name.IndexOf(rule.ComponentType, StringComparison.OrdinalIgnoreCase) >= 0)
                     ApplyToAudio(a, rule);
 
