@@ -380,7 +380,7 @@ public class ConfigManager {
                 // With a single combination the original token is edited in place, since the
                 // parsed document is discarded afterwards. Otherwise each combination gets a deep
                 // clone, so every expanded rule owns its own Value token.
-                var rc = nr == 1 && np == 1 ? r : (JToken)r.DeepClone();
+                var rc = nr == 1 && np == 1 ? r : r.DeepClone();
                 if (roots != null) rc["Root"] = roots[i];
                 if (paths != null) rc["Path"] = paths[k];
                 // Scalar fields fall back to empty strings, while the Contains filters accept
@@ -667,7 +667,7 @@ public class ConfigManager {
                 // Each Root x Path expansion is guarded separately, so one bad combination does
                 // not drop its siblings.
                 try {
-                    var rc = nr == 1 && np == 1 ? r : (JToken)r.DeepClone();
+                    var rc = nr == 1 && np == 1 ? r : r.DeepClone();
                     if (roots != null) rc["Root"] = roots[i];
                     if (paths != null) rc["Path"] = paths[k];
                     // As in the main config, only a JSON boolean false turns a rule off.

@@ -596,8 +596,7 @@ namespace OmniReplacer
                         // reports success.
                         try
                         {
-                            object discard;
-                            if (RuleProcessor.TryPatchViaReflection(c, rule, out discard))
+                            if (RuleProcessor.TryPatchViaReflection(c, rule, out _))
                                 RuleProcessor.MarkSpawnApplied(c, rule);
                         }
                         catch { }
@@ -696,7 +695,7 @@ namespace OmniReplacer
 
             // Only take the material-property path for value types that have a matching
             // shader-property type (Color / Texture2D).
-            if (rule.IsColorRule && rule.ParsedValue is Color c)
+            if (rule.IsColorRule && rule.ParsedValue is Color)
             {
                 // Trail and line renderers get the baked gradient plus matching start and end
                 // colours; a SpriteRenderer gets the plain colour only when it differs.
@@ -737,7 +736,7 @@ namespace OmniReplacer
                 r.GetPropertyBlock(_mpbScratch, i);
                 bool mpbDirty = false;
 
-                if (rule.ParsedValue is Color col)
+                if (rule.ParsedValue is Color)
                 {
                     string leaf = rule.NormalizedLeafName;
                     // Explicit shader property name is the authoritative target.
@@ -833,7 +832,7 @@ namespace OmniReplacer
 
         private static void ApplyToLight(Light l, TargetRule rule)
         {
-            if (rule.IsColorRule && rule.ParsedValue is Color c)
+            if (rule.IsColorRule && rule.ParsedValue is Color)
             {
                 // The light colour is written unconditionally on every apply, with no equality
                 // check.
@@ -851,7 +850,7 @@ namespace OmniReplacer
             // A particle system's visible colour comes from both main.startColor
             // (and the trail colour) and the renderer's material, so both are
             // updated: the start colour here, the material via ApplyToRenderer.
-            if (rule.IsColorRule && rule.ParsedValue is Color c)
+            if (rule.IsColorRule && rule.ParsedValue is Color)
             {
                 // The start colour changes only if it differs, which also limits the emission
                 // pause to real changes.

@@ -1006,7 +1006,7 @@ namespace OmniReplacer
                     // Abstract, interface and string members cannot be created blank, so the walk
                     // stops.
                     if (ft.IsAbstract || ft.IsInterface || ft == typeof(string)) return false;
-                    try { val = ft.IsArray ? (object)Array.CreateInstance(ElementType(ft) ?? typeof(object), 0) : Activator.CreateInstance(ft); }
+                    try { val = ft.IsArray ? Array.CreateInstance(ElementType(ft) ?? typeof(object), 0) : Activator.CreateInstance(ft); }
                     catch { return false; }
                     if (!SetMemberValue(currentObj, step.Member, val)) return false;
                 }
@@ -1296,8 +1296,7 @@ namespace OmniReplacer
 
             if (rule.Value != null && (rule.Value.Type == JTokenType.Object || rule.Value.Type == JTokenType.Array))
             {
-                JToken tok = rule.Value;
-                try { return tok.ToObject(targetType); }
+                try { return rule.Value.ToObject(targetType); }
                 catch { return null; }
             }
             try { return Convert.ChangeType(rule.ParsedValue, targetType); }
@@ -1388,7 +1387,7 @@ namespace OmniReplacer
         private static bool TryPatchParticleSystem(ParticleSystem ps, TargetRule rule)
         {
             bool patched = false;
-            if (rule.NormalizedLeafName.Contains("color") && rule.ParsedValue is Color col)
+            if (rule.NormalizedLeafName.Contains("color") && rule.ParsedValue is Color)
             {
                 try
                 {
@@ -1406,7 +1405,7 @@ namespace OmniReplacer
                 catch { }
             }
             // This part runs for any colour value, whether or not the leaf names a colour.
-            if (ps.TryGetComponent<ParticleSystemRenderer>(out var psr) && rule.ParsedValue is Color colVal)
+            if (ps.TryGetComponent<ParticleSystemRenderer>(out var psr) && rule.ParsedValue is Color)
             {
                 var mats = psr.sharedMaterials;
                 for (int i = 0; i < mats.Length; i++)
@@ -1490,7 +1489,7 @@ namespace OmniReplacer
                 if (!has) continue;
                 r.GetPropertyBlock(_mpbScratch, i);
                 if (rule.ParsedValue is Texture2D tex) _mpbScratch.SetTexture(key, tex);
-                else if (rule.ParsedValue is Color col) _mpbScratch.SetColor(key, rule.BakedColor);
+                else if (rule.ParsedValue is Color) _mpbScratch.SetColor(key, rule.BakedColor);
                 else if (rule.ParsedValue is float || rule.ParsedValue is int) _mpbScratch.SetFloat(key, rule.BakedFloat);
                 else continue;
                 r.SetPropertyBlock(_mpbScratch, i);
@@ -1551,7 +1550,7 @@ namespace OmniReplacer
                     return true;
                 }
             }
-            else if (rule.ParsedValue is Color col)
+            else if (rule.ParsedValue is Color)
             {
                 if (comp is LineRenderer lr)
                 {

@@ -258,7 +258,7 @@ namespace UniversalReplacer
                 bool wrote = false;
 
                 // write only the shader properties the material actually has
-                if (rule.ParsedValue is Color fc)
+                if (rule.ParsedValue is Color)
                 {
                     string leaf = rule.NormalizedLeafName;
                     if (m.HasProperty(rule.PropertyName)) { _mpb.SetColor(rule.PropertyName, rule.BakedColor); wrote = true; }

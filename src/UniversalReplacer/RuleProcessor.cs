@@ -600,7 +600,7 @@ namespace UniversalReplacer
                 r.GetPropertyBlock(_mpb, i);
 
                 if (rule.ParsedValue is Texture2D tex) _mpb.SetTexture(finalPropName, tex);
-                else if (rule.ParsedValue is Color col) _mpb.SetColor(finalPropName, rule.BakedColor);
+                else if (rule.ParsedValue is Color) _mpb.SetColor(finalPropName, rule.BakedColor);
                 else if (rule.ParsedValue is float || rule.ParsedValue is int) _mpb.SetFloat(finalPropName, rule.BakedFloat);
                 else continue;
 
@@ -645,7 +645,7 @@ namespace UniversalReplacer
                     return true;
                 }
             }
-            else if (rule.ParsedValue is Color colValue)
+            else if (rule.ParsedValue is Color)
             {
                 if (comp is LineRenderer lr)
                 {
