@@ -131,14 +131,14 @@ public class ConfigManager {
     /// error and returns, leaving the current rules in place.
     /// </summary>
     public void ReloadConfig(bool trigger) {
-        string localDir, profileDir;
+        string localDir, jsonRulesDir;
         try {
             localDir = Path.GetDirectoryName(_path);
             // When the path is a bare file name the directory is empty, creation is skipped, and
             // the JSONs folder resolves relative to the working directory.
             if (!string.IsNullOrEmpty(localDir) && !Directory.Exists(localDir)) Directory.CreateDirectory(localDir);
-            profileDir = Path.Combine(localDir ?? "", "JSONs");
-            if (!Directory.Exists(profileDir)) Directory.CreateDirectory(profileDir);
+            jsonRulesDir = Path.Combine(localDir ?? "", "JSONs");
+            if (!Directory.Exists(jsonRulesDir)) Directory.CreateDirectory(jsonRulesDir);
             // Templates are written only when missing, never over an existing file.
             if (!File.Exists(_path)) WriteTemplate(_path);
             string scenePath = Path.Combine(localDir ?? "", "SceneSettings.json");

@@ -253,7 +253,7 @@ namespace OmniReplacer
             {
                 var go = _sweepRoots[_sweepCursor++];
                 if (go == null) continue;
-                var obj = go.transform;
+                var rootT = go.transform;
                 string name = go.name;
                 for (int i = 0; i < _config.Rules.Count; i++)
                 {
@@ -263,9 +263,9 @@ namespace OmniReplacer
                     // RootContainsPartSets entry. A match on an exclusion part set rejects it, as
                     // does a wrong sibling index; a negative RootIndex accepts any position.
                     bool rootOk = (!string.IsNullOrEmpty(rule.RootExact) && name == rule.RootExact)
-                                  || InstantProcessor.MatchAnyPartSet(obj, rule.RootContainsPartSets);
-                    if (!rootOk || InstantProcessor.MatchAnyPartSet(obj, rule.RootNotContainsPartSets)) continue;
-                    if (rule.RootIndex >= 0 && !TargetRule.MatchesSiblingIndex(obj, rule.RootIndex)) continue;
+                                  || InstantProcessor.MatchAnyPartSet(rootT, rule.RootContainsPartSets);
+                    if (!rootOk || InstantProcessor.MatchAnyPartSet(rootT, rule.RootNotContainsPartSets)) continue;
+                    if (rule.RootIndex >= 0 && !TargetRule.MatchesSiblingIndex(rootT, rule.RootIndex)) continue;
                     ApplyToTarget(go, rule);
                 }
             }
@@ -383,13 +383,13 @@ namespace OmniReplacer
             string path = !string.IsNullOrEmpty(rule.Path) ? rule.Path : rule.PathContains;
             // Transform.Find treats PathContains as an exact slash-separated path below the root,
             // not as a substring.
-            Transform found2 = !string.IsNullOrEmpty(rule.Path) ? FindIndexed(rootT, rule.Path) : rootT.Find(rule.PathContains);
+            Transform target = !string.IsNullOrEmpty(rule.Path) ? FindIndexed(rootT, rule.Path) : rootT.Find(rule.PathContains);
             // A found object is still rejected when its own name contains an excluded value or its
             // sibling index differs from PathIndex, and a rejection counts as finding nothing. The
             // warning is logged only the first time per rule, because HashSet.Add returns false
             // for a rule already warned.
-            if (found2 != null && !NameExcluded(found2.name, rule) && TargetRule.MatchesSiblingIndex(found2, rule.PathIndex))
-                ApplyMatch(found2.gameObject, rule, fastImmediate);
+            if (target != null && !NameExcluded(target.name, rule) && TargetRule.MatchesSiblingIndex(target, rule.PathIndex))
+                ApplyMatch(target.gameObject, rule, fastImmediate);
             else if (_warnedNoMatch.Add(rule))
                 Plugin.Log.LogWarning($"Rule found nothing: {rule.ComponentType} {rule.PropertyName} — path '{path}' under root '{rootT.name}'");
         }
@@ -677,7 +677,7 @@ namespace OmniReplacer
                     if (chain != null)
                     {
                         var last = chain[chain.Count - 1];
-                        finalType = last.Member is PropertyInfo p2 ? p2.PropertyType : ((FieldInfo)last.Member).FieldType;
+                        finalType = last.Member is PropertyInfo prop ? prop.PropertyType : ((FieldInfo)last.Member).FieldType;
                         // For an indexed or [*] last step the enforced value is a single element,
                         // so the element type is used; for a Color[] member that is Color.
                         if (last.Index >= 0 || last.All) finalType = ElementType(finalType) ?? finalType;
@@ -948,7 +948,7 @@ namespace OmniReplacer
                         mi = FindMemberRobust(cur, "sharedMesh");
                     if (mi == null) { ok = false; break; }
                     chain.Add(new MemberStep { Member = mi, Index = ri, All = all, Append = append, Remove = remove });
-                    cur = mi is PropertyInfo pi3 ? pi3.PropertyType : ((FieldInfo)mi).FieldType;
+                    cur = mi is PropertyInfo prop ? prop.PropertyType : ((FieldInfo)mi).FieldType;
                     if (ri >= 0 || all || append || remove)
                     {
                         cur = ElementType(cur);
@@ -1002,7 +1002,7 @@ namespace OmniReplacer
                 object val = GetMemberValue(currentObj, step.Member);
                 if (val == null)
                 {
-                    Type ft = step.Member is PropertyInfo p2 ? p2.PropertyType : ((FieldInfo)step.Member).FieldType;
+                    Type ft = step.Member is PropertyInfo prop ? prop.PropertyType : ((FieldInfo)step.Member).FieldType;
                     // Abstract, interface and string members cannot be created blank, so the walk
                     // stops.
                     if (ft.IsAbstract || ft.IsInterface || ft == typeof(string)) return false;
@@ -1027,13 +1027,13 @@ namespace OmniReplacer
                 // which is then stored back where it came from.
                 if (step.Index >= 0)
                 {
-                    var list2 = val as IList;
-                    if (list2 == null || step.Index >= list2.Count) return false;
-                    currentObj = list2[step.Index];
+                    var list = val as IList;
+                    if (list == null || step.Index >= list.Count) return false;
+                    currentObj = list[step.Index];
                     if (currentObj is ValueType)
                     {
                         if (!WalkAndSet(currentObj, chain, i + 1, valueFn, valuesFn, originals)) return false;
-                        list2[step.Index] = currentObj;
+                        list[step.Index] = currentObj;
                         return true;
                     }
                 }
@@ -1046,7 +1046,8 @@ namespace OmniReplacer
             if (last.Index >= 0 || last.All || last.Append || last.Remove)
             {
                 var m = last.Member;
-                Type memberElemType = ElementType(m is PropertyInfo p3 ? p3.PropertyType : ((FieldInfo)m).FieldType) ?? typeof(object);
+                Type memberType = m is PropertyInfo prop ? prop.PropertyType : ((FieldInfo)m).FieldType;
+                Type memberElemType = ElementType(memberType) ?? typeof(object);
 
                 if (last.Remove)
                 {
@@ -1060,7 +1061,7 @@ namespace OmniReplacer
                     if (rIdx < 0 || rIdx >= cur.Count) return false;
                     // Arrays cannot shrink, so a new array without that element replaces the
                     // member, and the old array itself is kept as the original.
-                    if ((m is PropertyInfo p6 ? p6.PropertyType : ((FieldInfo)m).FieldType).IsArray)
+                    if (memberType.IsArray)
                     {
                         var arr = Array.CreateInstance(memberElemType, cur.Count - 1);
                         int w = 0;
@@ -1076,7 +1077,7 @@ namespace OmniReplacer
                         IList snapR = null;
                         if (originals != null)
                         {
-                            try { snapR = (IList)Activator.CreateInstance(m is PropertyInfo p7 ? p7.PropertyType : ((FieldInfo)m).FieldType); }
+                            try { snapR = (IList)Activator.CreateInstance(memberType); }
                             catch { snapR = new List<object>(); }
                             for (int k = 0; k < cur.Count; k++) snapR.Add(cur[k]);
                         }
@@ -1098,7 +1099,7 @@ namespace OmniReplacer
                     var timeOf = TimeAccessor(memberElemType);
                     // Arrays are rebuilt from the merged elements, and the old array is saved as
                     // the original.
-                    if ((m is PropertyInfo p5 ? p5.PropertyType : ((FieldInfo)m).FieldType).IsArray)
+                    if (memberType.IsArray)
                     {
                         var merged = new List<object>((curList?.Count ?? 0) + appendVals.Count);
                         if (curList != null) for (int k = 0; k < curList.Count; k++) merged.Add(curList[k]);
@@ -1125,7 +1126,7 @@ namespace OmniReplacer
                         IList snapA = null;
                         if (originals != null)
                         {
-                            try { snapA = (IList)Activator.CreateInstance(m is PropertyInfo p9 ? p9.PropertyType : ((FieldInfo)m).FieldType); }
+                            try { snapA = (IList)Activator.CreateInstance(memberType); }
                             catch { snapA = new List<object>(); }
                             for (int k = 0; k < curList.Count; k++) snapA.Add(curList[k]);
                         }
@@ -1170,7 +1171,7 @@ namespace OmniReplacer
             // For a plain member, the value is parsed for the member's declared type, and the old
             // value is read before the write.
             var fm = last.Member;
-            Type vt = fm is PropertyInfo p4 ? p4.PropertyType : ((FieldInfo)fm).FieldType;
+            Type vt = fm is PropertyInfo finalProp ? finalProp.PropertyType : ((FieldInfo)fm).FieldType;
             object v = valueFn(vt);
             if (v == null) return false;
             object orig = GetMemberValue(currentObj, fm);
@@ -1205,10 +1206,10 @@ namespace OmniReplacer
                 // Boxed structs are stored back, as in WalkAndSet.
                 if (step.Index >= 0)
                 {
-                    var list2 = val as IList;
-                    if (list2 == null || step.Index >= list2.Count) return;
-                    currentObj = list2[step.Index];
-                    if (currentObj is ValueType) { RestoreLeaves(currentObj, chain, i + 1, vals); list2[step.Index] = currentObj; return; }
+                    var list = val as IList;
+                    if (list == null || step.Index >= list.Count) return;
+                    currentObj = list[step.Index];
+                    if (currentObj is ValueType) { RestoreLeaves(currentObj, chain, i + 1, vals); list[step.Index] = currentObj; return; }
                 }
                 else if (val is ValueType) { RestoreLeaves(val, chain, i + 1, vals); SetMemberValue(currentObj, step.Member, val); return; }
                 else currentObj = val;
@@ -1373,7 +1374,7 @@ namespace OmniReplacer
             // A null original is restored too: the text, sprite or texture was empty before.
             else if (comp is Text tx && (orig == null || orig is string)) tx.text = (string)orig;
             else if (comp is Image im && (orig == null || orig is Sprite)) im.sprite = (Sprite)orig;
-            else if (comp is RawImage im2 && (orig == null || orig is Texture2D)) im2.texture = (Texture2D)orig;
+            else if (comp is RawImage raw && (orig == null || orig is Texture2D)) raw.texture = (Texture2D)orig;
         }
 
         /// <summary>
@@ -1527,25 +1528,25 @@ namespace OmniReplacer
 
             if (leaf.Contains("width") || leaf.Contains("multiplier"))
             {
-                if (comp is LineRenderer lr2)
+                if (comp is LineRenderer lr)
                 {
                     if (leaf.Contains("multiplier"))
-                        lr2.widthMultiplier = rule.BakedFloat;
+                        lr.widthMultiplier = rule.BakedFloat;
                     else
                     {
-                        lr2.startWidth = rule.BakedFloat;
-                        lr2.endWidth = rule.BakedFloat;
+                        lr.startWidth = rule.BakedFloat;
+                        lr.endWidth = rule.BakedFloat;
                     }
                     return true;
                 }
-                if (comp is TrailRenderer tr2)
+                if (comp is TrailRenderer tr)
                 {
                     if (leaf.Contains("multiplier"))
-                        tr2.widthMultiplier = rule.BakedFloat;
+                        tr.widthMultiplier = rule.BakedFloat;
                     else
                     {
-                        tr2.startWidth = rule.BakedFloat;
-                        tr2.endWidth = rule.BakedFloat;
+                        tr.startWidth = rule.BakedFloat;
+                        tr.endWidth = rule.BakedFloat;
                     }
                     return true;
                 }

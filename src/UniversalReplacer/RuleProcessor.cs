@@ -383,7 +383,7 @@ namespace UniversalReplacer
                     {
                         var last = chain[chain.Count - 1];
                         var mi = last.Member;
-                        Type t = (mi is PropertyInfo pi2) ? pi2.PropertyType : ((FieldInfo)mi).FieldType;
+                        Type t = (mi is PropertyInfo pi) ? pi.PropertyType : ((FieldInfo)mi).FieldType;
                         if (last.Index >= 0 || last.All) t = ElementType(t) ?? t;
                         memberType = t;
                     }
