@@ -426,7 +426,7 @@ namespace OmniReplacer
                                     break;
                                 }
                             if (!anyHit) continue;
-                        }{
+                        }
                         // The profiler flag is read once per matched candidate.
                         if (_profilerEnabled)
                         {
@@ -443,7 +443,6 @@ namespace OmniReplacer
                         {
                             ApplyRuleToGameObject(t.gameObject, _candidateRules[i]);
                         }
-                    }
                     }
                 }
             }
