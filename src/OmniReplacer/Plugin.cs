@@ -43,7 +43,7 @@ namespace OmniReplacer
         /// finishes even if it runs past the limit.
         /// </summary>
         private const float DeferredLargeRootBudgetMs = 5f;
-        private static readonly System.Collections.Generic.Queue<GameObject> _deferredLargeRoots = new Queue<GameObject>();
+        private static readonly Queue<GameObject> _deferredLargeRoots = new Queue<GameObject>();
         /// <summary>
         /// ReapplyAll sets this flag. While it is set, scan callbacks, hotkeys and enforcement do
         /// nothing.

@@ -9,8 +9,6 @@
  * keyed by component, rule, property and material slot, which EnforceActiveRules rewrites a slice
  * at a time and RevertAll unwinds.
  */
-using BepInEx;
-using BepInEx.Logging;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;
@@ -18,7 +16,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.Rendering;
 using UnityEngine.UI;
 
 namespace OmniReplacer
@@ -65,7 +62,7 @@ namespace OmniReplacer
         /// Pairs of component instance ID and rule whose value was already written; ApplyToTarget
         /// consumes a pair and records the change without writing the value again.
         /// </summary>
-        private static readonly System.Collections.Generic.HashSet<(int, TargetRule)> _spawnApplied = new System.Collections.Generic.HashSet<(int, TargetRule)>();
+        private static readonly HashSet<(int, TargetRule)> _spawnApplied = new HashSet<(int, TargetRule)>();
 
         /// <summary>
         /// Marks the rule as already applied to this component, so a later ApplyToTarget files it
@@ -1275,7 +1272,7 @@ namespace OmniReplacer
             if (rule.ParsedValue == null) return null;
             // The entry picked from an array resolves as that single Value would, so a file name
             // loads its asset.
-            if (rule.Value is JArray arr && !targetType.IsArray && !typeof(System.Collections.IList).IsAssignableFrom(targetType))
+            if (rule.Value is JArray arr && !targetType.IsArray && !typeof(IList).IsAssignableFrom(targetType))
             {
                 if (arr.Count == 0) return null;
                 var pick = new TargetRule { Value = arr[_rng.Next(arr.Count)] };

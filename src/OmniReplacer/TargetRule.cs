@@ -7,17 +7,10 @@
  * typed fields. At match time, MatchesScene, ShouldApply, StripIndex and MatchesSiblingIndex
  * answer per-object questions from those caches.
  */
-using BepInEx;
 using System;
-using System.CodeDom;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -292,8 +285,8 @@ namespace OmniReplacer
             return vals.Length > 0 ? vals : null;
         }
 
-        private static readonly System.Collections.Generic.Dictionary<string, string[][]> _setCache =
-            new System.Collections.Generic.Dictionary<string, string[][]>(8);
+        private static readonly Dictionary<string, string[][]> _setCache =
+            new Dictionary<string, string[][]>(8);
 
         /// <summary>
         /// Memoizes SplitSets by the raw string, so rules with identical filters get the same

@@ -1,5 +1,3 @@
-using BepInEx;
-using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -921,7 +919,7 @@ namespace UniversalReplacer
             }
         }
 
-        private static void RestoreLeaves(object currentObj, List<MemberStep> chain, int i, System.Collections.Generic.IEnumerator<object> vals)
+        private static void RestoreLeaves(object currentObj, List<MemberStep> chain, int i, IEnumerator<object> vals)
         {
             for (; i < chain.Count - 1; i++)
             {
@@ -1017,7 +1015,7 @@ namespace UniversalReplacer
 
         // Per-element-type accessor for the element's `time` key, cached so the reflection lookup
         // runs once per type.
-        private static readonly System.Collections.Generic.Dictionary<Type, Func<object, float>> _timeAccessors = new System.Collections.Generic.Dictionary<Type, Func<object, float>>();
+        private static readonly Dictionary<Type, Func<object, float>> _timeAccessors = new Dictionary<Type, Func<object, float>>();
         private static Func<object, float> TimeAccessor(Type elemType)
         {
             if (_timeAccessors.TryGetValue(elemType, out var cached)) return cached;
