@@ -10,11 +10,11 @@ using static OmniReplacer.Tests.TestGame;
 
 namespace OmniReplacer.Tests
 {
-    /// <summary>One test a job, each through the plugin as the host example starts it.</summary>
-    public class JobTests
+    /// <summary>One test a feature, each through the plugin as the host example starts it.</summary>
+    public class PluginTests
     {
         [Fact]
-        public void Job01_Load_CreatesFirstRunFilesAndLogsThatItLoaded()
+        public void Load_CreatesFirstRunFilesAndLogsThatItLoaded()
         {
             using var game = new TestGame().Start();
             string cfg = Paths.ConfigPath;
@@ -27,7 +27,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job02_BurstEndsInFullScanThatSetsImageColour()
+        public void BurstEndsInFullScanThatSetsImageColour()
         {
             using var game = new TestGame(Rules($$"""{ "Root": "PlayerUI", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""")).Start();
             var image = Find("PlayerUI").GetComponent<Image>();
@@ -39,7 +39,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job03_Targeting_PicksExactlyTheObjectsTheFiltersName()
+        public void Targeting_PicksExactlyTheObjectsTheFiltersName()
         {
             void Build()
             {
@@ -76,7 +76,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job04_Reflection_WritesDeepMembers()
+        public void Reflection_WritesDeepMembers()
         {
             void Build() { foreach (var n in "ABCDEFGHIJ") Make(n.ToString(), typeof(Brain)); Make("K", typeof(SubtitledAudioSource)); }
             string Rule(string root, string member, string value) => $$"""{ "Root": "{{root}}", "ComponentType": "Brain", "PropertyName": "{{member}}", "Value": {{value}} }""";
@@ -110,30 +110,30 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job05_Assets_TexturesSpritesMeshesAndAudioComeFromTheirFolders()
+        public void Assets_TexturesSpritesMeshesAndAudioComeFromTheirFolders()
         {
             using var game = new TestGame(Rules(
-                """{ "Root": "Photo", "ComponentType": "RawImage", "PropertyName": "texture", "Value": "job5.png" }""",
-                """{ "Root": "PlayerUI", "ComponentType": "Image", "PropertyName": "sprite", "Value": "job5.png" }""",
-                """{ "Root": "Weapon", "ComponentType": "MeshFilter", "PropertyName": "mesh", "Value": "job5.obj" }""",
-                """{ "Root": "Level1", "Path": "Props/Cubes/Cube 1", "ComponentType": "MeshFilter", "PropertyName": "mesh", "Value": "job5.bundle" }""",
-                """{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": "job5.wav" }"""),
+                """{ "Root": "Photo", "ComponentType": "RawImage", "PropertyName": "texture", "Value": "sample.png" }""",
+                """{ "Root": "PlayerUI", "ComponentType": "Image", "PropertyName": "sprite", "Value": "sample.png" }""",
+                """{ "Root": "Weapon", "ComponentType": "MeshFilter", "PropertyName": "mesh", "Value": "sample.obj" }""",
+                """{ "Root": "Level1", "Path": "Props/Cubes/Cube 1", "ComponentType": "MeshFilter", "PropertyName": "mesh", "Value": "sample.bundle" }""",
+                """{ "Root": "Pickup", "ComponentType": "AudioSource", "PropertyName": "clip", "Value": "sample.wav" }"""),
                 () => { DemoScene.Build(); Make("Photo", typeof(RawImage)); });
-            File.WriteAllBytes(Asset("Textures", "job5.png"), Png(4, 2));
-            File.WriteAllText(Asset("Meshes", "job5.obj"), "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n");
-            File.WriteAllText(Asset("Meshes", "job5.bundle"), "Mesh Gear\nMaterial Steel\n");
-            File.WriteAllBytes(Asset("Audio", "job5.wav"), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
+            File.WriteAllBytes(Asset("Textures", "sample.png"), Png(4, 2));
+            File.WriteAllText(Asset("Meshes", "sample.obj"), "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n");
+            File.WriteAllText(Asset("Meshes", "sample.bundle"), "Mesh Gear\nMaterial Steel\n");
+            File.WriteAllBytes(Asset("Audio", "sample.wav"), System.Text.Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt "));
             game.Start().Settle();
 
             Assert.Equal(4, Find("Photo").GetComponent<RawImage>().texture.width);
             Assert.Equal(2, Find("PlayerUI").GetComponent<Image>().sprite.texture.height);
             Assert.Equal(6, Find("Weapon").GetComponent<MeshFilter>().sharedMesh.triangles.Length);
-            Assert.Equal("job5.bundle", Find("Level1/Props/Cubes/Cube 1").GetComponent<MeshFilter>().sharedMesh.name);
-            Assert.Equal("job5.wav", Find("Pickup").GetComponent<AudioSource>().clip?.name);
+            Assert.Equal("sample.bundle", Find("Level1/Props/Cubes/Cube 1").GetComponent<MeshFilter>().sharedMesh.name);
+            Assert.Equal("sample.wav", Find("Pickup").GetComponent<AudioSource>().clip?.name);
         }
 
         [Fact]
-        public void Job06_AddComponent_AddsTheMissingComponentAndSetsItsMember()
+        public void AddComponent_AddsTheMissingComponentAndSetsItsMember()
         {
             using var game = new TestGame(Config("\"GroupToggles\": { \"F2\": \"drones\" }",
                 """{ "Root": "Robot", "ComponentType": "Brain", "AddComponent": true, "PropertyName": "speed", "Value": 5 }""",
@@ -155,7 +155,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job07_Prefab_SpawnsTheBundlePrefabAtTargetOrRoot()
+        public void Prefab_SpawnsTheBundlePrefabAtTargetOrRoot()
         {
             string Rule(string root, string spec) => $$"""{ "Root": "{{root}}", "Path": "Slot", "PropertyName": "prefab", "Value": { "type": "assetbundle", {{spec}} } }""";
             using var game = new TestGame(Rules(
@@ -190,7 +190,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job08_NewRoots_GetRulesFromTheScannerAndLargeOnesOverLaterFrames()
+        public void NewRoots_GetRulesFromTheScannerAndLargeOnesOverLaterFrames()
         {
             using var game = new TestGame(Rules(
                 $$"""{ "RootContains": "Late", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""")).Start().Settle();
@@ -203,7 +203,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job09_Enforcement_WritesAppliedValuesAgain()
+        public void Enforcement_WritesAppliedValuesAgain()
         {
             using var game = new TestGame(Config("\"EnforceIntervalSeconds\": 0.25",
                 $$"""{ "Root": "PlayerUI", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""")).Start().Settle();
@@ -213,7 +213,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job10_HotReload_RevertsOldRulesAppliesNewOnesAndKeepsThemOnABadFile()
+        public void HotReload_RevertsOldRulesAppliesNewOnesAndKeepsThemOnABadFile()
         {
             using var game = new TestGame(Rules(
                 $$"""{ "Root": "PlayerUI", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""")).Start().Settle();
@@ -234,7 +234,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job11_Hotkeys_ReloadConfigAssetsSceneFileAndGroups()
+        public void Hotkeys_ReloadConfigAssetsSceneFileAndGroups()
         {
             const string settings = "\"Hotkeys\": { \"ReloadConfig\": \"F9\" }, \"GroupToggles\": { \"g\": \"ui\" }";
             using var game = new TestGame(Config(settings,
@@ -276,7 +276,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job12_SceneLoad_MakesGlobalPlusSceneFileTheRuleSet()
+        public void SceneLoad_MakesGlobalPlusSceneFileTheRuleSet()
         {
             string Rule(string root, string enabled = "true") => $$"""{ "Root": "{{root}}", "Enabled": {{enabled}}, "ComponentType": "SpriteRenderer", "PropertyName": "color", "Value": {{RedJson}} }""";
             void Build() { DemoScene.Build(); Make("Ghost", typeof(SpriteRenderer)); }
@@ -297,7 +297,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job13_SceneSettings_ApplyFogAmbientAndSkyboxForTheMatchingScene()
+        public void SceneSettings_ApplyFogAmbientAndSkyboxForTheMatchingScene()
         {
             using var game = new TestGame(Rules());
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "SceneSettings.json"), """
@@ -322,7 +322,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job14_Profiler_LogsSlowRulesOnceTurnedOn()
+        public void Profiler_LogsSlowRulesOnceTurnedOn()
         {
             string rule = $$"""{ "Id": "lateColour", "RootContains": "Late", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""";
             using var game = new TestGame(Rules(rule)).Start().Settle();
@@ -336,7 +336,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job15_Reapply_FirstRevertsGraphicsPropertyBlocksAndMembers()
+        public void Reapply_FirstRevertsGraphicsPropertyBlocksAndMembers()
         {
             using var game = new TestGame(Config("\"GroupToggles\": { \"F1\": \"look\" }",
                 $$"""{ "Root": "PlayerUI", "Group": "look", "ComponentType": "Image", "PropertyName": "color", "Value": {{RedJson}} }""",
@@ -363,7 +363,7 @@ namespace OmniReplacer.Tests
         }
 
         [Fact]
-        public void Job16_FolderBootstrap_MakesTheFolderOrFallsBackUnderPlugins()
+        public void FolderBootstrap_MakesTheFolderOrFallsBackUnderPlugins()
         {
             string root = Path.Combine(Path.GetTempPath(), "omni-tests", System.Guid.NewGuid().ToString("N"));
             Paths.SetGameRoot(root);
