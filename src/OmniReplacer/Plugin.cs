@@ -190,7 +190,7 @@ namespace OmniReplacer
             _processor?.DrainDeferred();
 
             // When the config failed to load, the keys fall back to F6, F8 and F7.
-            if (UnityEngine.Input.GetKeyDown(_config != null ? _config.ReloadConfigKey : KeyCode.F6))
+            if (Input.GetKeyDown(_config != null ? _config.ReloadConfigKey : KeyCode.F6))
             {
                 _config?.ReloadConfig(true);
                 if (SceneManager.GetActiveScene().isLoaded)
@@ -199,7 +199,7 @@ namespace OmniReplacer
             }
             // The new per-scene file is loaded right away, and ReapplyAll makes objects that are
             // already present pick up its rules.
-            if (UnityEngine.Input.GetKeyDown(_config != null ? _config.CreateSceneJsonKey : KeyCode.F8))
+            if (Input.GetKeyDown(_config != null ? _config.CreateSceneJsonKey : KeyCode.F8))
             {
                 var scene = SceneManager.GetActiveScene();
                 _config?.CreateSceneJson(scene.name, scene.buildIndex);
@@ -209,7 +209,7 @@ namespace OmniReplacer
             }
             // Textures, audio and baked rules are refreshed without rereading the settings file;
             // the rules are baked again once the audio has loaded.
-            if (UnityEngine.Input.GetKeyDown(_config != null ? _config.ReloadAssetsKey : KeyCode.F7))
+            if (Input.GetKeyDown(_config != null ? _config.ReloadAssetsKey : KeyCode.F7))
             {
                 ResourceManager.RefreshChangedTextures();
                 ReapplyAll();
@@ -224,7 +224,7 @@ namespace OmniReplacer
                 bool any = false;
                 foreach (var kv in _config.GroupToggles)
                 {
-                    if (UnityEngine.Input.GetKeyDown(kv.Key))
+                    if (Input.GetKeyDown(kv.Key))
                     {
                         bool enabled = _config.ToggleGroup(kv.Value);
                         Log.LogInfo("Rule group '" + kv.Value + "' " + (enabled ? "enabled" : "disabled") + ".");
