@@ -670,15 +670,6 @@ namespace OmniReplacer
                     // resolve on this type, the entry is kept but never enforced again, except for
                     // enabled toggles.
                     var chain = ResolveChain(comp.GetType(), rule.PropertyName);
-                    Type finalType = null;
-                    if (chain != null)
-                    {
-                        var last = chain[chain.Count - 1];
-                        finalType = last.Member is PropertyInfo prop ? prop.PropertyType : ((FieldInfo)last.Member).FieldType;
-                        // For an indexed or [*] last step the enforced value is a single element,
-                        // so the element type is used; for a Color[] member that is Color.
-                        if (last.Index >= 0 || last.All) finalType = ElementType(finalType) ?? finalType;
-                    }
                     _cache[cacheKey] = new CachedState
                     {
                         Target = comp,
@@ -686,7 +677,7 @@ namespace OmniReplacer
                         OriginalValue = orig,
                         RevertAction = revert,
                         Chain = chain,
-                        FinalMemberType = finalType
+                        FinalMemberType = ChainValueType(chain)
                     };
                 }
             }
@@ -722,9 +713,6 @@ namespace OmniReplacer
                     // patchers above. The member type is kept as above, so enforcement can parse
                     // the value again.
                     var acChain = ResolveChain(acType, rule.PropertyName);
-                    var acLast = acChain?[acChain.Count - 1];
-                    Type acFinalType = acLast == null ? null : acLast.Member is PropertyInfo ap ? ap.PropertyType : ((FieldInfo)acLast.Member).FieldType;
-                    if (acLast != null && (acLast.Index >= 0 || acLast.All)) acFinalType = ElementType(acFinalType) ?? acFinalType;
                     if (TryPatchViaReflection(added, rule, out object orig))
                         _cache[cacheKey] = new CachedState
                         {
@@ -733,7 +721,7 @@ namespace OmniReplacer
                             OriginalValue = orig,
                             RevertAction = RevertReflection,
                             Chain = acChain,
-                            FinalMemberType = acFinalType
+                            FinalMemberType = ChainValueType(acChain)
                         };
                     else
                         Plugin.Log.LogWarning($"AddComponent: '{rule.PropertyName}' did not apply on new {acType.Name} ({go.name}) — check the member names.");
@@ -896,6 +884,19 @@ namespace OmniReplacer
                 if (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))
                     return i.GetGenericArguments()[0];
             return null;
+        }
+
+        /// <summary>
+        /// Type of the value a resolved chain writes, or null for no chain. For an indexed or [*]
+        /// last step the enforced value is a single element, so the element type is used; for a
+        /// Color[] member that is Color.
+        /// </summary>
+        private static Type ChainValueType(List<MemberStep> chain)
+        {
+            if (chain == null) return null;
+            var last = chain[chain.Count - 1];
+            Type t = last.Member is PropertyInfo prop ? prop.PropertyType : ((FieldInfo)last.Member).FieldType;
+            return last.Index >= 0 || last.All ? ElementType(t) ?? t : t;
         }
 
         /// <summary>

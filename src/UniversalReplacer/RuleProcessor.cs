@@ -376,15 +376,6 @@ namespace UniversalReplacer
                     // Resolve the member chain once here so enforcement replays a cached chain
                     // instead of re-resolving it every tick.
                     var chain = ResolveChain(comp.GetType(), rule.PropertyName);
-                    Type memberType = null;
-                    if (chain != null)
-                    {
-                        var last = chain[chain.Count - 1];
-                        var mi = last.Member;
-                        Type t = (mi is PropertyInfo pi) ? pi.PropertyType : ((FieldInfo)mi).FieldType;
-                        if (last.Index >= 0 || last.All) t = ElementType(t) ?? t;
-                        memberType = t;
-                    }
 
                     _cache[key] = new CachedState
                     {
@@ -393,7 +384,7 @@ namespace UniversalReplacer
                         OriginalValue = originalValue,
                         RevertAction = revertAction,
                         Chain = chain,
-                        FinalMemberType = memberType
+                        FinalMemberType = ChainValueType(chain)
                     };
                 }
             }
@@ -420,13 +411,10 @@ namespace UniversalReplacer
                                                 PropertyName = rule.PropertyName,
                                                 MaterialIndex = rule.MaterialIndex };
                     var addChain = ResolveChain(addType, rule.PropertyName);
-                    var addLast = addChain?[addChain.Count - 1];
-                    Type addMemberType = addLast == null ? null : addLast.Member is PropertyInfo ap ? ap.PropertyType : ((FieldInfo)addLast.Member).FieldType;
-                    if (addLast != null && (addLast.Index >= 0 || addLast.All)) addMemberType = ElementType(addMemberType) ?? addMemberType;
                     if (TryPatchViaReflection(added, rule, out var addOrig))
                         _cache[addKey] = new CachedState { Target = added, Rule = rule,
                             OriginalValue = addOrig, RevertAction = RevertReflection,
-                            Chain = addChain, FinalMemberType = addMemberType };
+                            Chain = addChain, FinalMemberType = ChainValueType(addChain) };
                     else
                         Plugin.Log.LogWarning("AddComponent: '" + rule.PropertyName + "' did not apply on new " + addType.Name + " (" + go.name + ") — check the member names.");
                 }
@@ -688,6 +676,16 @@ namespace UniversalReplacer
                 if (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))
                     return i.GetGenericArguments()[0];
             return null;
+        }
+
+        // The type a resolved chain writes: the last member's type, or its element type for an
+        // indexed or [*] last step. Null for no chain.
+        private static Type ChainValueType(List<MemberStep> chain)
+        {
+            if (chain == null) return null;
+            var last = chain[chain.Count - 1];
+            Type t = (last.Member is PropertyInfo pi) ? pi.PropertyType : ((FieldInfo)last.Member).FieldType;
+            return last.Index >= 0 || last.All ? ElementType(t) ?? t : t;
         }
 
         private static List<MemberStep> ResolveChain(Type type, string propertyName)
